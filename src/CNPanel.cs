@@ -1,4 +1,5 @@
 using System;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -348,5 +349,19 @@ namespace ValheimCN
 
         /// <summary>切换面板开关（供按钮点击使用）。</summary>
         internal static void ToggleOn(GameObject context) { if (Opened) Close(); else Open(); }
+    }
+
+    /// <summary>「主菜单显示汉化按钮」开启时，在游戏主菜单底部加「英灵汉化」按钮，点击开关面板。</summary>
+    [HarmonyPatch(typeof(FejdStartup), "Start")]
+    internal static class MainMenuButtonPatch
+    {
+        static void Postfix(FejdStartup __instance)
+        {
+            if (ValheimCNPlugin.CfgShowPanelButton == null || !ValheimCNPlugin.CfgShowPanelButton.Value || __instance.m_mainMenu == null) return;
+            Button b = UICore.MakeButton(__instance.m_mainMenu.transform, "英灵汉化", -80f, 60f, 160f, 40f, () => CNPanel.ToggleOn(__instance.gameObject));
+            // Place anchors top-left; the button sits centred at the menu's bottom instead.
+            RectTransform rt = UICore.Rect(b.gameObject);
+            rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0f);
+        }
     }
 }

@@ -166,8 +166,7 @@ internal static class ConfigManagerPatches
                 prefix: prefixMethod is null ? null : new HarmonyMethod(prefixMethod),
                 postfix: postfixMethod is null ? null : new HarmonyMethod(postfixMethod),
                 transpiler: null,
-                finalizer: finalizerMethod is null ? null : new HarmonyMethod(finalizerMethod),
-                ilmanipulator: null);
+                finalizer: finalizerMethod is null ? null : new HarmonyMethod(finalizerMethod));
             return true;
         }
         catch (Exception e)

@@ -1767,7 +1767,7 @@ namespace ValheimCN
 
         internal static string ProbeUnattributedForCm(string text) => TryUnattributedProbe(text);
 
-        static bool HasAsciiLetter(string s)
+        internal static bool HasAsciiLetter(string s)
         {
             if (string.IsNullOrEmpty(s)) return false;
             for (int i = 0; i < s.Length; i++)

@@ -80,7 +80,7 @@ namespace ValheimCN
             foreach (KeyValuePair<string, PluginInfo> kv in Chainloader.PluginInfos)
             {
                 string guid = kv.Key;
-                if (string.Equals(guid, "Skaldwork.ValheimCN", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(guid, ValheimCNPlugin.GUID, StringComparison.OrdinalIgnoreCase))
                     continue;
                 HashSet<string> union = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -285,7 +285,7 @@ namespace ValheimCN
                     // Frames from assemblies that don't map to a plugin guid are skipped and the
                     // walk continues.
                     if (guid == null) continue;
-                    if (string.Equals(guid, "Skaldwork.ValheimCN", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(guid, ValheimCNPlugin.GUID, StringComparison.OrdinalIgnoreCase))
                         continue;
                     HashSet<string> set;
                     if (!_usedTokens.TryGetValue(guid, out set))

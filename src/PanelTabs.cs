@@ -829,7 +829,7 @@ namespace ValheimCN
             "com.ValheimModding.NewtonsoftJsonDetector",
             "com.ValheimModding.YamlDotNetDetector",
             "_shudnal.ConditionalConfigSync",   // 联机配置同步
-            "Catnip.ValheimCN",                 // 自身
+            ValheimCNPlugin.GUID,               // 自身
         };
 
         // 已请求过的 MOD（guid/退化名）的持久化文件。

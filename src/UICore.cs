@@ -182,7 +182,7 @@ namespace ValheimCN
         }
 
         /// <summary>充满父容器（锚点拉伸到四角）。</summary>
-        internal static void Stretch(RectTransform rt, float left, float bottom, float right, float top)
+        internal static void Stretch(RectTransform rt, float left = 0f, float bottom = 0f, float right = 0f, float top = 0f)
         {
             rt.anchorMin = Vector2.zero;
             rt.anchorMax = Vector2.one;

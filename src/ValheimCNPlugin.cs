@@ -107,9 +107,9 @@ namespace ValheimCN
 
                 FaceHookInstaller.Install(HarmonyInstance);
 
-                // refreshNow is false because the Jotunn tables may not be loaded yet during
-                // Awake; JotunnLocalizationTakeover.Tick runs every frame from Update.
-                JotunnLocalizationTakeover.Install(HarmonyInstance, refreshNow: false);
+                // quiet is false, so a first failed probe is logged once; the Jotunn tables may not be
+                // loaded yet during Awake, and JotunnLocalizationTakeover.Tick retries every frame.
+                JotunnLocalizationTakeover.Install(HarmonyInstance, quiet: false);
                 PointDirectBridge.Install(HarmonyInstance);
                 // The watchdog gets the thread running Awake, the Unity main thread, which is the
                 // thread that sends Heartbeat from Update.
