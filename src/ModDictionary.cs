@@ -147,18 +147,24 @@ namespace ValheimCN
             string r;
             if (GlobalExact.TryGetValue(text, out r)) return r;
             if (InAttributedPass && LocalExact.TryGetValue(text, out r)) return r;
-            r = ApplyRules(text, 0) ?? ApplySubArms(text);
-            if (r != null || text.IndexOf('\n') < 0) return r;
-            // Line by line, accepted only when no line that looks translatable stays English.
-            string[] lines = text.Split('\n');
-            bool changed = false;
-            for (int i = 0; i < lines.Length; i++)
+            r = ApplyRules(text, 0);
+            if (r != null) return r;
+            string cur = ApplySubArms(text) ?? text;
+            if (cur.IndexOf('\n') >= 0)
             {
-                string t = lines[i].Length > 0 ? TranslateGlobal(lines[i]) : null;
-                if (t != null && t != lines[i]) { lines[i] = t; changed = true; }
-                else if (IsExpectedTranslatableLine(lines[i])) return null;
+                // Then line by line; the whole is taken only when no line that looks
+                // translatable stays English.
+                string[] lines = cur.Split('\n');
+                bool left = false;
+                for (int i = 0; i < lines.Length; i++)
+                {
+                    string t = lines[i].Length > 0 ? TranslateGlobal(lines[i]) : null;
+                    if (t != null) lines[i] = t;
+                    else if (IsExpectedTranslatableLine(lines[i])) left = true;
+                }
+                if (!left) cur = string.Join("\n", lines);
             }
-            return changed ? string.Join("\n", lines) : null;
+            return cur == text ? null : cur;
         }
 
         private string ApplyRules(string text, int depth)
