@@ -1761,7 +1761,6 @@ namespace ValheimCN
         static void ReportFallbackGap(string text, Component host, string ownerGuid)
         {
             Interlocked.Increment(ref CntFallbackObserved);
-            if (!string.IsNullOrEmpty(ownerGuid)) OwnerLedger.NoteText(ownerGuid, text);
             StringCapturer.Record(text, host, "fallback-observed", ownerGuid);
         }
 
@@ -1922,6 +1921,8 @@ namespace ValheimCN
                 string zh;
                 if (map.TryGetValue(key, out zh))
                 {
+                    // A "$OTHER_KEY" forward to another declared token is followed (a few hops at most).
+                    for (int hop = 0; hop < 8 && zh.Length > 1 && zh[0] == '$' && map.TryGetValue(zh.Substring(1), out string next); hop++) zh = next;
                     if (sb == null) sb = new StringBuilder(text.Length + 16);
                     sb.Append(text, copied, at - copied);
                     // The translation's own "$1"-style slots are masked, so later token passes do

@@ -345,7 +345,8 @@ namespace ValheimCN
 			try
 			{
 				string before = __result;
-				if (string.IsNullOrEmpty(before))
+				// The switch is read here too, so turning it off takes effect without a restart.
+				if (string.IsNullOrEmpty(before) || (ValheimCNPlugin.CfgPointDirect != null && !ValheimCNPlugin.CfgPointDirect.Value))
 				{
 					return;
 				}

@@ -23,6 +23,7 @@ public static class GameBootstrap
         zones.m_locations.Add(new ZoneSystem.ZoneLocation("StartTemple", "StartTemple"));
         zones.m_locations.Add(new ZoneSystem.ZoneLocation("TrollCave02", "TrollCave02"));
         zones.m_locations.Add(new ZoneSystem.ZoneLocation("Crypt4", "Crypt4"));
+        zones.m_locations.Add(new ZoneSystem.ZoneLocation("Stone pile", "Stone"));
 
         GameObject hud = new GameObject("HUD", typeof(RectTransform));
         UnityEngine.Object.DontDestroyOnLoad(hud);

@@ -76,6 +76,12 @@ namespace CoolMod
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string Localize(string text, params string[] words) { return Localization.instance.Localize(text, words); }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Banner(string text) { CoolHud.ShowBanner(text); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string EnchantName(string affix, string item) { return Enchanting.EnchantNamer.BuildName(affix, item); }
+
         /// <summary>Registers the CoolSword item: its words with the game, its prefab with Jotunn.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public GameObject RegisterItem()
