@@ -141,6 +141,10 @@ namespace ValheimCN
             // The game instance is taken from the first argument. If it is not a Localization,
             // SnapshotOfficial returns at once, and a later clean attempt is still possible.
             try { SnapshotOfficial(__0 as Localization, true); } catch { }
+            // Jotunn rewrites the game's table from the mod tables, so everything is written again
+            // once it is done.
+            Done.Clear();
+            _dirty = true;
         }
 
         // 官方词典快照是否取自 Jotunn 重建语言表之前（干净）
@@ -241,6 +245,8 @@ namespace ValheimCN
             // With the takeover turned off, the pending work is thrown away instead of queued.
             // Instances registered meanwhile are still kept in Registered.
             if (ValheimCNPlugin.CfgJotunnTakeover == null || !ValheimCNPlugin.CfgJotunnTakeover.Value) { _dirty = false; return; }
+            // 启用汉化 off or an English game: nothing is written, and the work waits for the switch.
+            if (!LocEngine.ShouldTranslate()) return;
             // A thrown flush also clears the dirty flag, so a failing state is not retried every
             // frame.
             try { Flush(); }
@@ -283,7 +289,8 @@ namespace ValheimCN
                 string guid = GuidOf(inst);
                 if (string.IsNullOrEmpty(guid)) continue;
                 ModDictionary d = LocEngine.Get(guid);
-                if (d == null) continue; // 无对应词典
+                // 无对应词典; while dictionaries still wait for their mods, this one may be among them.
+                if (d == null) { if (LocEngine.PendingDictCount > 0) sawInactive = true; continue; }
                 if (!d.Active) { sawInactive = true; continue; }
 
                 var en = Table(inst, "English");
@@ -399,6 +406,7 @@ namespace ValheimCN
                 if (HasCjk(__result)) return;               // 已经是中文，不覆盖
                 // A missing config entry counts as enabled here, the same as in step 2 of Flush.
                 if (ValheimCNPlugin.CfgJotunnTakeover != null && !ValheimCNPlugin.CfgJotunnTakeover.Value) return;
+                if (!LocEngine.ShouldTranslate()) return;
 
                 // 去掉 token 前的「$」
                 string token = (__0 != null && __0.Length > 0 && __0[0] == '$') ? __0.Substring(1) : __0;

@@ -41,15 +41,20 @@ namespace ValheimCN.Tests
                 File.Copy(Path.Combine(bin, dll + ".dll"), Path.Combine(plugins, dll + ".dll"));
             // OtherMod's dictionary ships inside the plugin folder; the others are the player's.
             foreach (string f in Directory.GetFiles(Path.Combine(bin, "data")))
-                File.Copy(f, Path.Combine(Path.GetFileName(f).StartsWith("Example.OtherMod") ? Path.Combine(own, "Localization") : DictDir, Path.GetFileName(f)));
+                File.Copy(f, Path.Combine(Path.GetFileName(f).StartsWith("OtherMod") ? Path.Combine(own, "Localization") : DictDir, Path.GetFileName(f)));
 
             BepInEx.Logging.Logger.Listeners.Add(this);
             GameBootstrap.Boot("Chinese");
             Chainloader.Initialize(Root);
             Chainloader.Start();
             GameBootstrap.ShowMainMenu();
-            Frames(3);
+            // One second of frames: dictionaries of mods loaded after ValheimCN load on its timer.
+            Frames(60);
+            OtherGreetingAfterStart = Localization.instance.Localize("$om_greeting");
         }
+
+        /// <summary>OtherMod's Jotunn token as the game shows it right after start-up, before any test adds tables.</summary>
+        public readonly string OtherGreetingAfterStart;
 
         public void LogEvent(object sender, LogEventArgs e)
         {

@@ -16,8 +16,8 @@ namespace ValheimCN.Tests
             string cfg = File.ReadAllText(Path.Combine(_game.ConfigDir, "Veldavia.ValheimCN.cfg"));
             Assert.Equal(12, cfg.Split('\n').Count(l => l.Contains(" = ")));
             Assert.Contains("启用汉化 = true", cfg);
-            Assert.True(File.Exists(Path.Combine(_game.DictDir, "Example.OtherMod.zh-cn.json")));
-            Assert.Contains(_game.Log, l => l.Contains("ValheimCN - 英灵汉化 1.0.0 已加载，词典 2 份（另 2 份待其 MOD 加载后懒装）"));
+            Assert.True(File.Exists(Path.Combine(_game.DictDir, "OtherMod.zh-cn.json")));
+            Assert.Contains(_game.Log, l => l.Contains("ValheimCN - 英灵汉化 1.0.0 已加载，词典 1 份（另 3 份待其 MOD 加载后懒装）"));
         }
     }
 }

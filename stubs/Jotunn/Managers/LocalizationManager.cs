@@ -82,8 +82,9 @@ public class LocalizationManager
         }
     }
 
-    // Writes every mod table into the game's table for its selected language: the mod's text in
-    // that language where it has one, else English.
+    // Writes every mod table into the game's table: English first, then the selected language,
+    // whose texts are refused where English already took the token (the shortcoming
+    // ValheimCN's "接管 Jotunn MOD 语言表" describes: first come, first served).
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void LoadAndSetupModLanguages(Localization localization)
     {
@@ -101,23 +102,19 @@ public class LocalizationManager
             {
                 own = null;
             }
-            string text;
             if (english != null)
             {
                 foreach (KeyValuePair<string, string> kv in english)
                 {
-                    if (own == null || own == english || !own.TryGetValue(kv.Key, out text) || string.IsNullOrEmpty(text))
-                    {
-                        localization.AddWord(kv.Key, kv.Value);
-                        _sentinel ??= kv.Key;
-                    }
+                    localization.AddWord(kv.Key, kv.Value);
+                    _sentinel ??= kv.Key;
                 }
             }
             if (own != null && own != english)
             {
                 foreach (KeyValuePair<string, string> kv in own)
                 {
-                    if (!string.IsNullOrEmpty(kv.Value))
+                    if (!string.IsNullOrEmpty(kv.Value) && (english == null || !english.ContainsKey(kv.Key)))
                     {
                         localization.AddWord(kv.Key, kv.Value);
                         _sentinel ??= kv.Key;

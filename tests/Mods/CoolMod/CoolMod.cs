@@ -101,6 +101,9 @@ namespace CoolMod
             loc.AddJsonFile("English", english);
             if (chinese != null) loc.AddJsonFile("Chinese", chinese);
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string JotunnTranslate(string word) { return LocalizationManager.Instance.GetLocalization().TryTranslate(word); }
     }
 
     /// <summary>The mod's own HUD banner: an outlet ValheimCN only knows from a dictionary face.</summary>

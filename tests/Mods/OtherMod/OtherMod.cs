@@ -1,13 +1,15 @@
-// A second third-party mod for the tests (GUID Example.OtherMod): its dictionary
-// data/Example.OtherMod.zh-cn.json overlaps CoolMod's.
+// A second third-party mod for the tests (GUID io.example.othermod, loaded after ValheimCN): its
+// dictionary data/OtherMod.zh-cn.json, named after its DLL, overlaps CoolMod's.
 using System.Runtime.CompilerServices;
 using BepInEx;
+using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace OtherMod
 {
-    [BepInPlugin("Example.OtherMod", "Other Mod", "0.9.0")]
+    [BepInPlugin("io.example.othermod", "Other Mod", "0.9.0")]
+    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
     public class OtherModPlugin : BaseUnityPlugin
     {
         public static OtherModPlugin Instance;
@@ -17,6 +19,7 @@ namespace OtherMod
         {
             Instance = this;
             Label = new GameObject("OtherModUI", typeof(RectTransform)).AddComponent<Text>();
+            LocalizationManager.Instance.GetLocalization().AddJsonFile("English", "{ \"om_greeting\": \"Other greeting\" }");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
