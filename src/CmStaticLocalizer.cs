@@ -206,8 +206,8 @@ namespace ValheimCN
 				return;
 			}
 			// 原节名与原名在改写前读出，供按路径查表。
-			string category = _getCategory.Invoke(entry, null) as string;
-			string originalName = _getDispName.Invoke(entry, null) as string;
+			string category = Original(_getCategory, entry);
+			string originalName = Original(_getDispName, entry);
 
 			// 节名（Category）也得译。
 			TrySwap(entry, _getCategory, _setCategory, guid, LocEngine.ConfigSection);
@@ -236,7 +236,7 @@ namespace ValheimCN
 				}
 			}
 
-			string originalDesc = _getDescription.Invoke(entry, null) as string;
+			string originalDesc = Original(_getDescription, entry);
 			if (!string.IsNullOrEmpty(originalDesc) && ContainsAsciiLetter(originalDesc))
 			{
 				string descBare = null;
@@ -269,7 +269,7 @@ namespace ValheimCN
 
 		private static void TrySwap(object entry, MethodInfo getter, MethodInfo setter, string guid, System.Func<string, string, string> translate)
 		{
-			string text = getter.Invoke(entry, null) as string;
+			string text = Original(getter, entry);
 			// Text without ASCII letters, such as an already translated value, is skipped, so a
 			// second rebuild does not translate it again.
 			if (string.IsNullOrEmpty(text) || !ContainsAsciiLetter(text))
@@ -288,6 +288,25 @@ namespace ValheimCN
 			}
 			setter.Invoke(entry, new object[] { translated });
 			WrittenCount++;
+		}
+
+		/// <summary>
+		/// True while an entry's own values are read; the getter postfixes of ConfigManagerPatches
+		/// then leave them untranslated, so lookups start from the English.
+		/// </summary>
+		internal static bool ReadingOriginal;
+
+		private static string Original(MethodInfo getter, object entry)
+		{
+			ReadingOriginal = true;
+			try
+			{
+				return getter.Invoke(entry, null) as string;
+			}
+			finally
+			{
+				ReadingOriginal = false;
+			}
 		}
 
 		private static string GuidOf(object entry)

@@ -303,7 +303,7 @@ namespace ValheimCN
             if (d == null || !d.Active || !d.HasConfigText) return;
             try
             {
-                // The result is not saved here, since this runs from the save path itself.
+                // Not saved here: this runs just before the save that writes the result.
                 RestoreDescriptions(file, d, guid);
             }
             catch (Exception)

@@ -186,7 +186,7 @@ internal static class ConfigManagerPatches
         bool settled = CmStaticLocalizer.IsSettled(__instance);
         // Once settled and already showing CJK text, the string is left as is, which avoids costly
         // lookups every frame.
-        if (settled && HasCjk(__result))
+        if (CmStaticLocalizer.ReadingOriginal || settled && HasCjk(__result))
         {
             return;
         }
@@ -272,7 +272,7 @@ internal static class ConfigManagerPatches
     private static void CategoryPostfix(object __instance, ref string __result)
     {
         // 落定后不再处理。
-        if (CmStaticLocalizer.IsSettled(__instance))
+        if (CmStaticLocalizer.ReadingOriginal || CmStaticLocalizer.IsSettled(__instance))
         {
             return;
         }
@@ -292,7 +292,7 @@ internal static class ConfigManagerPatches
     private static void DescriptionPostfix(object __instance, ref string __result)
     {
         // 已落定不再重试。
-        if (CmStaticLocalizer.IsSettled(__instance))
+        if (CmStaticLocalizer.ReadingOriginal || CmStaticLocalizer.IsSettled(__instance))
         {
             return;
         }

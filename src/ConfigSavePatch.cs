@@ -6,7 +6,7 @@ using HarmonyLib;
 namespace ValheimCN;
 
 /// <summary>
-/// 拦截 ConfigFile.Save()，在文件落盘后同步 cfg 注释汉化。
+/// 拦截 ConfigFile.Save()，在文件落盘前把被汉化覆盖的配置说明恢复为英文原文。
 /// </summary>
 internal static class ConfigSavePatch
 {
@@ -26,10 +26,10 @@ internal static class ConfigSavePatch
                 return;
             }
 
-            // A postfix, so it runs only after Save has written the file and returned normally.
+            // A prefix, so the restored English descriptions are what Save writes to the file.
             harmony.Patch(save,
-                postfix: new HarmonyMethod(AccessTools.Method(typeof(ConfigSavePatch), nameof(Postfix))));
-            ValheimCNPlugin.Log("已拦截 ConfigFile.Save（保存后同步汉化 cfg 注释）。");
+                prefix: new HarmonyMethod(AccessTools.Method(typeof(ConfigSavePatch), nameof(Prefix))));
+            ValheimCNPlugin.Log("已拦截 ConfigFile.Save（保存前恢复 cfg 英文说明）。");
         }
         catch (Exception e)
         {
@@ -37,7 +37,7 @@ internal static class ConfigSavePatch
         }
     }
 
-    private static void Postfix(ConfigFile __instance)
+    private static void Prefix(ConfigFile __instance)
     {
         try
         {

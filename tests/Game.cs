@@ -102,13 +102,42 @@ namespace ValheimCN.Tests
         /// <summary>An internal member of the loaded ValheimCN assembly, for what no outlet shows.</summary>
         public static object Internal(string type, string member, params object[] args)
         {
-            Type t = Chainloader.PluginInfos["Veldavia.ValheimCN"].Instance.GetType().Assembly.GetType("ValheimCN." + type, true);
+            Type t = PluginType(type);
             const BindingFlags all = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
             PropertyInfo p = t.GetProperty(member, all);
             if (p != null) return p.GetValue(null);
             FieldInfo f = t.GetField(member, all);
             if (f != null) return f.GetValue(null);
             return t.GetMethods(all).First(m => m.Name == member && m.GetParameters().Length == args.Length).Invoke(null, args);
+        }
+
+        static Type PluginType(string name) => Plugin("Veldavia.ValheimCN").GetType().Assembly.GetType("ValheimCN." + name, true);
+
+        /// <summary>The open CNPanel's GameObject, or null.</summary>
+        public static GameObject PanelObject()
+        {
+            Component panel = (Component)UnityEngine.Object.FindObjectOfType(PluginType("CNPanel"));
+            return panel != null ? panel.gameObject : null;
+        }
+
+        public static void ClosePanel()
+        {
+            if (PanelObject() == null) return;
+            Input.PressKey(KeyCode.Escape);
+            Frames();
+        }
+
+        /// <summary>The Button under root whose label reads exactly label, or null.</summary>
+        public static Button Button(GameObject root, string label)
+        {
+            Button b = root.GetComponent<Button>();
+            if (b != null && Texts(root).Contains(label)) return b;
+            for (int i = 0; i < root.transform.childCount; i++)
+            {
+                b = Button(root.transform.GetChild(i).gameObject, label);
+                if (b != null) return b;
+            }
+            return null;
         }
 
         /// <summary>Every Text under a GameObject, for reading what a uGUI panel shows.</summary>
