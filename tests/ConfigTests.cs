@@ -38,7 +38,7 @@ namespace ValheimCN.Tests
                 AssertWindowChinese();
                 typeof(CM).GetMethod("RebuildFilteredSettingList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(CM.Instance, null);
                 AssertWindowChinese();
-                FejdStartupButton();
+                Game.Button(_game.Menu.m_mainMenu, "英灵汉化").onClick.Invoke();
                 Game.Button(Game.PanelObject(), "重载词典").onClick.Invoke();
                 AssertWindowChinese();
             }
@@ -48,8 +48,6 @@ namespace ValheimCN.Tests
                 Game.ClosePanel();
             }
         }
-
-        static void FejdStartupButton() => Game.Button(FejdStartup.instance.m_mainMenu, "英灵汉化").onClick.Invoke();
 
         [Fact]
         public void Chinese_description_is_restored_to_English_in_the_cfg_also_after_the_mod_saves()

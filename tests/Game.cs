@@ -47,11 +47,14 @@ namespace ValheimCN.Tests
             GameBootstrap.Boot("Chinese");
             Chainloader.Initialize(Root);
             Chainloader.Start();
-            GameBootstrap.ShowMainMenu();
+            Menu = GameBootstrap.ShowMainMenu();
             // One second of frames: dictionaries of mods loaded after ValheimCN load on its timer.
             Frames(60);
             OtherGreetingAfterStart = Localization.instance.Localize("$om_greeting");
         }
+
+        /// <summary>The game's main menu shown at start.</summary>
+        public readonly FejdStartup Menu;
 
         /// <summary>OtherMod's Jotunn token as the game shows it right after start-up, before any test adds tables.</summary>
         public readonly string OtherGreetingAfterStart;

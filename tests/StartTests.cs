@@ -17,7 +17,7 @@ namespace ValheimCN.Tests
             Assert.Equal(12, cfg.Split('\n').Count(l => l.Contains(" = ")));
             Assert.Contains("启用汉化 = true", cfg);
             Assert.True(File.Exists(Path.Combine(_game.DictDir, "OtherMod.zh-cn.json")));
-            Assert.Contains(_game.Log, l => l.Contains("ValheimCN - 英灵汉化 1.0.0 已加载，词典 1 份（另 3 份待其 MOD 加载后懒装）"));
+            Assert.Contains(_game.Log, l => l.Contains("ValheimCN - 英灵汉化 1.0.0 已加载，词典 2 份（另 3 份待其 MOD 加载后懒装）"));
         }
     }
 }
