@@ -997,6 +997,12 @@ namespace ValheimCN
             return false;
         }
 
+        /// <summary>调试串的定点日志：与「输出详细日志」无关，不受静默影响。</summary>
+        static void DebugLog(string msg)
+        {
+            if (_logger != null) _logger.LogInfo(msg);
+        }
+
         static string DebugEscape(string s)
         {
             if (s == null) return "(null)";
@@ -1092,7 +1098,7 @@ namespace ValheimCN
         {
             // Empty text returns at once with source "miss". It is not counted as a hit or a miss.
             if (string.IsNullOrEmpty(text)) { source = "miss"; return text; }
-            if (!string.IsNullOrEmpty(face))
+            if (!string.IsNullOrEmpty(face) && ShouldTranslate())
             {
                 FaceIndex.EnsureBuilt(Dicts);
                 string guid = FaceIndex.Lookup(face, text);
@@ -1117,6 +1123,7 @@ namespace ValheimCN
                             _lastHitSource = "face";
                             CountHitSource();
                             source = "face";
+                            LogReplacement("面:" + face, text, host, r);
                             return r;
                         }
                     }
@@ -1149,13 +1156,13 @@ namespace ValheimCN
             {
                 // The set is cleared at 2000 entries to bound memory.
                 if (DebugLogged.Count > 2000) DebugLogged.Clear();
-                LogInfo("[ValheimCN][调试] 进入 " + DebugEscape(text) + " @" + where);
+                DebugLog("[ValheimCN][调试] 进入 " + DebugEscape(text) + " @" + where);
             }
             string result = TranslateCore(text, host);
             if (DebugLogged.Add("out|" + text + " => " + result))
             {
                 if (DebugLogged.Count > 2000) DebugLogged.Clear();
-                LogInfo("[ValheimCN][调试] 返回 " + DebugEscape(result) + " @" + where);
+                DebugLog("[ValheimCN][调试] 返回 " + DebugEscape(result) + " @" + where);
             }
             return result;
         }
@@ -1177,7 +1184,7 @@ namespace ValheimCN
             try
             {
                 string r = TryAttributedTier(text, host);
-                if (r != null) { _lastHitSource = "attributed"; return r; }
+                if (r != null) { _lastHitSource = "attributed"; LogReplacement("归属", text, host, r); return r; }
             }
             catch (Exception) { NoteSilent("LocEngine.TryAttributedTier"); }
             try
@@ -1186,17 +1193,21 @@ namespace ValheimCN
                 if (r != null)
                 {
                     _lastHitSource = "fallback";
-                    if (ValheimCNPlugin.CfgVerbose != null && ValheimCNPlugin.CfgVerbose.Value)
-                    {
-                        string where = host != null && host.gameObject != null ? host.gameObject.name : "(global)";
-                        LogInfo("[ValheimCN] (无归属兜底) " + where + ": \"" + text + "\" -> \"" + r + "\"");
-                    }
+                    LogReplacement("无归属兜底", text, host, r);
                     return r;
                 }
             }
             catch (Exception) { NoteSilent("LocEngine.TryUnattributedGlobalExact"); }
             LogMissIfVerbose(text, host);
             return text;
+        }
+
+        /// <summary>输出详细日志：每条被替换的文本（通道、控件名、原文 → 译文）。</summary>
+        static void LogReplacement(string channel, string text, Component host, string r)
+        {
+            if (ValheimCNPlugin.CfgVerbose == null || !ValheimCNPlugin.CfgVerbose.Value) return;
+            string where = host != null && host.gameObject != null ? host.gameObject.name : "(global)";
+            LogInfo("[ValheimCN] (" + channel + ") " + where + ": \"" + text + "\" -> \"" + r + "\"");
         }
 
         // 出口取证：每种「宿主类|面」首次出现时记录其富文本开关。
@@ -2034,7 +2045,7 @@ namespace ValheimCN
             if (dbg && DebugLogged.Add("lin|" + rawInput))
             {
                 if (DebugLogged.Count > 2000) DebugLogged.Clear();
-                LogInfo("[ValheimCN][调试][Localize] 入 " + DebugEscape(rawInput) + " 展开后 " + DebugEscape(result));
+                DebugLog("[ValheimCN][调试][Localize] 入 " + DebugEscape(rawInput) + " 展开后 " + DebugEscape(result));
             }
             bool fromKey = rawInput != null && rawInput.StartsWith("$");
             // Output of a $key that is already Chinese, with no ASCII letters and no "$1"-style
@@ -2048,7 +2059,7 @@ namespace ValheimCN
             if (dbg && outText != result && DebugLogged.Add("lout|" + result))
             {
                 if (DebugLogged.Count > 2000) DebugLogged.Clear();
-                LogInfo("[ValheimCN][调试][Localize] 出 " + DebugEscape(result) + " -> " + DebugEscape(outText));
+                DebugLog("[ValheimCN][调试][Localize] 出 " + DebugEscape(result) + " -> " + DebugEscape(outText));
             }
             if (outText == result && HasAsciiLetter(result))
             {
@@ -2056,7 +2067,7 @@ namespace ValheimCN
                 {
                     if (MissLogged.Count > 4000) MissLogged.Clear();
                     string owner = EmittingModGuid(result, null) ?? "(无归属)";
-                    LogInfo("[ValheimCN][调试][Localize] 未命中 " + DebugEscape(result) + " 归属=" + owner);
+                    DebugLog("[ValheimCN][调试][Localize] 未命中 " + DebugEscape(result) + " 归属=" + owner);
                 }
             }
             return outText;

@@ -212,7 +212,9 @@ namespace ValheimCN
         private static bool TryGetLast(object inst, string value, out string translated)
         {
             translated = null;
-            if (inst == null || value == null)
+            // With translation off (switch or English game) the cache is neither read nor written,
+            // so no text translated earlier comes back.
+            if (inst == null || value == null || !LocEngine.ShouldTranslate())
                 return false;
             LastText last;
             // A hit requires an ordinal match with the last source string. Any other value, even
@@ -228,7 +230,7 @@ namespace ValheimCN
 
         private static void RememberLast(object inst, string original, string translated)
         {
-            if (inst == null)
+            if (inst == null || !LocEngine.ShouldTranslate())
                 return;
             // ConditionalWeakTable.Add throws on an existing key, so the old entry is removed
             // first.
