@@ -35,6 +35,8 @@ namespace ValheimCN
         public static void NoteToken(string guid, string token)
         {
             if (string.IsNullOrEmpty(guid) || string.IsNullOrEmpty(token)) return;
+            // Tokens are kept without their '$': registrations name them both ways.
+            token = token.TrimStart('$');
             lock (_lock) { if (!_token.ContainsKey(token)) _token[token] = guid; }
         }
 
@@ -113,7 +115,7 @@ namespace ValheimCN
         public static string OwnerOfToken(string token)
         {
             if (string.IsNullOrEmpty(token)) return null;
-            lock (_lock) { string g; return _token.TryGetValue(token, out g) ? g : null; }
+            lock (_lock) { string g; return _token.TryGetValue(token.TrimStart('$'), out g) ? g : null; }
         }
 
         public static string OwnerOfCfg(string section, string key)

@@ -51,6 +51,8 @@ namespace ValheimCN
                 if (string.IsNullOrEmpty(mod))
                     return;
                 OwnerLedger.NoteWord(mod, key, value);
+                // The key is the item's $token, which the production ledger looks up.
+                OwnerLedger.NoteToken(mod, key);
             }
             catch (Exception)
             {

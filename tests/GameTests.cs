@@ -47,20 +47,33 @@ namespace ValheimCN.Tests
             });
         }
 
-        [Fact]
-        public void Item_text_the_game_writes_for_a_mod_goes_to_that_mods_dictionary()
+        /// <summary>The game shows an item's hover name and tooltip on the UITooltip.</summary>
+        static UITooltip GameShowsTooltip(string prefab)
         {
-            Cool.RegisterItem();
-            Game.Frames();
-            GameObject prefab = ObjectDB.instance.GetItemPrefab("CoolSword");
-            ItemDrop drop = prefab.GetComponent<ItemDrop>();
-            Object.FindObjectOfType<UITooltip>().Set(drop.GetHoverName(), drop.m_itemData.GetTooltip());
+            ItemDrop drop = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>();
             UITooltip tip = Object.FindObjectOfType<UITooltip>();
+            tip.Set(drop.GetHoverName(), drop.m_itemData.GetTooltip());
+            return tip;
+        }
+
+        [Fact]
+        public void Registrations_record_their_mod_so_game_written_text_uses_its_dictionary()
+        {
+            Cool.RegisterItem();        // AddWord + Jotunn AddPrefab
+            Cool.RegisterWordItem();    // AddWord only
+            Cool.AddOwnedTexts();       // Jotunn AddToken + AddLocalization
+            Game.Frames();
+            UITooltip tip = GameShowsTooltip("CoolSword");
             Assert.Equal("酷炫之剑", tip.m_tooltipTopic.text);
             Assert.StartsWith("由纯粹的酷炫锻造而成的剑。\n", tip.m_tooltipText.text);
+            tip = GameShowsTooltip("CoolShield");
+            Assert.Equal("酷炫之盾", tip.m_tooltipTopic.text);
+            Assert.StartsWith("一面酷炫的盾。\n", tip.m_tooltipText.text);
+            Assert.Equal("归属的令牌文字", GameWrites("Owned token text"));
+            Assert.Equal("归属的本地化文字", GameWrites("Owned localization text"));
+            Assert.Equal("io.example.othermod", Game.Internal("OwnerLedger", "OwnerOfCfg", "General", "Volume"));
             // An item of the game itself keeps the game's own text.
-            ItemDrop wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
-            Assert.Equal(wood.GetHoverName(), GameWrites(wood.GetHoverName()));
+            Assert.Equal("木材", GameShowsTooltip("Wood").m_tooltipTopic.text);
         }
 
         [Fact]

@@ -86,6 +86,9 @@ namespace BepInEx
                     Instance = this
                 };
             }
+            // The plugin is its info's instance from construction on, so what it registers in its
+            // own Awake can already be traced back to it.
+            info.Instance = this;
             Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);

@@ -93,6 +93,25 @@ namespace CoolMod
             return prefab;
         }
 
+        /// <summary>Registers the CoolShield item with the game alone: words through AddWord, the prefab straight into ObjectDB.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public GameObject RegisterWordItem()
+        {
+            Localization.instance.AddWord("item_coolshield", "Cool Shield");
+            Localization.instance.AddWord("item_coolshield_desc", "A shield of cool.");
+            GameObject prefab = GameBootstrap.CreateItem("CoolShield", "$item_coolshield", "$item_coolshield_desc", 5f);
+            ObjectDB.instance.m_items.Add(prefab);
+            return prefab;
+        }
+
+        /// <summary>Texts registered through Jotunn's AddToken and AddLocalization.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddOwnedTexts()
+        {
+            LocalizationManager.Instance.AddToken("cm_owned_token", "Owned token text");
+            LocalizationManager.Instance.AddLocalization("English", new System.Collections.Generic.Dictionary<string, string> { { "cm_owned_loc", "Owned localization text" } });
+        }
+
         /// <summary>The mod's own Jotunn language table, English and Chinese.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddLanguageTable(string english, string chinese)

@@ -19,6 +19,7 @@ namespace OtherMod
         {
             Instance = this;
             Label = new GameObject("OtherModUI", typeof(RectTransform)).AddComponent<Text>();
+            Config.Bind("General", "Volume", 5, "How loud the other mod is.");
             LocalizationManager.Instance.GetLocalization().AddJsonFile("English", "{ \"om_greeting\": \"Other greeting\" }");
         }
 
