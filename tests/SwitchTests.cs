@@ -66,7 +66,7 @@ namespace ValheimCN.Tests
         {
             var log = _game.LogOf(() => Game.With("02 - 调试", "输出详细日志", true, () => Cool.SetLabel("Open Map")));
             Assert.Contains(log, l => l.Contains("(归属) CoolModUI: \"Open Map\" -> \"打开地图\""));
-            Assert.Empty(_game.LogOf(() => Cool.SetTmp("Open Map")).Where(l => l.Contains("打开地图")));
+            Assert.DoesNotContain(_game.LogOf(() => Cool.SetTmp("Open Map")), l => l.Contains("打开地图"));
 
             var debug = Game.Setting<string>("02 - 调试", "调试串");
             debug.Value = "Welcome to";
