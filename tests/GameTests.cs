@@ -28,6 +28,7 @@ namespace ValheimCN.Tests
             Assert.Equal("再见，冒险者", Cool.Localize("$cm_goodbye"));
             Assert.Equal("酷炫菜单", Cool.Localize("$cm_title_alias"));
             Assert.Equal("木材 / 打开地图", Cool.Localize("$1 / $2", "$item_wood", "Open Map"));
+            Assert.Equal("打开地图", Cool.Localize("Open Map"));
             Game.With("01 - 汉化范围", "跨词典桥接 $token", false, () => Assert.Equal("$cm_hello", Cool.Localize("$cm_hello")));
         }
 

@@ -81,5 +81,26 @@ namespace ValheimCN.Tests
             }
             finally { Cool.ImguiText = null; }
         }
+
+        [Fact]
+        public void IMGUI_is_left_alone_while_a_ConfigurationManager_drop_down_draws()
+        {
+            Cool.ImguiText = "Map markers";
+            ConfigurationManager.ConfigurationManager.Instance.DisplayingWindow = true;
+            try
+            {
+                Game.With("01 - 汉化范围", "无归属时整串兜底", true, () =>
+                {
+                    Game.Frames();
+                    Assert.Contains("地图标记", GUI.Drawn);      // the mod's own label
+                    Assert.Contains("Map markers", GUI.Drawn);   // the drop-down's current value
+                });
+            }
+            finally
+            {
+                Cool.ImguiText = null;
+                ConfigurationManager.ConfigurationManager.Instance.DisplayingWindow = false;
+            }
+        }
     }
 }

@@ -30,6 +30,7 @@ namespace CoolMod
             Config.Bind("2 - Clock", "Clock Style", "Digital Clock", new ConfigDescription(
                 "Which clock to show: Digital Clock or Analog Clock.", new AcceptableValueList<string>("Digital Clock", "Analog Clock")));
             Config.Bind("3 - Colors", "Clock Color", "#FFAA00", "Colour of the clock hands.");
+            Config.Bind("4 - Map", "Marker Style", "Map markers", new ConfigDescription("", new AcceptableValueList<string>("Map markers", "Pins")));
             GameObject ui = new GameObject("CoolModUI", typeof(RectTransform));
             Label = ui.AddComponent<Text>();
             Tmp = new GameObject("CoolModTmp", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
