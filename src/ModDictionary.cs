@@ -305,13 +305,9 @@ namespace ValheimCN
             if (r == null && core.IndexOf(", ", StringComparison.Ordinal) > 0)
             {
                 string[] parts = core.Split(new[] { ", " }, StringSplitOptions.None);
-                for (int i = 0; i < parts.Length; i++)
-                {
-                    string p = SlotExact(parts[i]);
-                    if (p == null) { r = null; break; }
-                    parts[i] = p;
-                    r = string.Join(", ", parts);
-                }
+                bool all = true;
+                for (int i = 0; i < parts.Length && all; i++) all = (parts[i] = SlotExact(parts[i])) != null;
+                if (all) r = string.Join(", ", parts);
             }
             if (r == null || r == core) return null;
             return core.Length == raw.Length ? r : raw.Replace(core, r);

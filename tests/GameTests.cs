@@ -86,6 +86,8 @@ namespace ValheimCN.Tests
             {
                 Assert.Equal("欢迎来到酷炫领域！", GameWrites("Welcome to the Cool Realm!"));
                 Assert.Equal("Open Map", GameWrites("Open Map"));
+                // Through the official bridge of a dictionary with two target GUIDs.
+                Assert.Equal("草原", GameWrites("Meadows"));
             });
         }
 
