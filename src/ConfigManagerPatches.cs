@@ -184,8 +184,8 @@ internal static class ConfigManagerPatches
     {
         // 已落定且结果已是中文时不再处理：get_DispName 会被界面反复取值。
         bool settled = CmStaticLocalizer.IsSettled(__instance);
-        // Once settled and already showing CJK text, the string is left as is, which avoids costly
-        // lookups every frame.
+        // While CmStaticLocalizer reads the entry's own name, or once settled and already showing
+        // CJK text, the string is left as is, which also avoids costly lookups every frame.
         if (CmStaticLocalizer.ReadingOriginal || settled && HasCjk(__result))
         {
             return;

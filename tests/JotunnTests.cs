@@ -28,6 +28,24 @@ namespace ValheimCN.Tests
         }
 
         [Fact]
+        public void Switched_off_the_mods_own_table_stays()
+        {
+            Game.With("01 - 汉化范围", "补写 MOD 自带中文（未汉化部分）", false, () =>
+            {
+                CoolModPlugin.Instance.AddLanguageTable("{ \"cm_fill_off\": \"Only own Chinese\" }", "{ \"cm_fill_off\": \"仅自带中文\" }");
+                Game.Frames(3);
+                Assert.Equal("Only own Chinese", Game_("$cm_fill_off"));
+            });
+            Game.With("01 - 汉化范围", "接管 Jotunn MOD 语言表", false, () =>
+            {
+                CoolModPlugin.Instance.AddLanguageTable("{ \"cm_takeover_off\": \"Hello from Jotunn\" }", null);
+                Game.Frames(3);
+                Assert.Equal("Hello from Jotunn", Game_("$cm_takeover_off"));
+                Assert.Equal("Hello from Jotunn", CoolModPlugin.Instance.JotunnTranslate("$cm_takeover_off"));
+            });
+        }
+
+        [Fact]
         public void Table_of_a_mod_loaded_after_ValheimCN_is_taken_over_too()
         {
             Assert.Equal("另一个问候", _game.OtherGreetingAfterStart);
