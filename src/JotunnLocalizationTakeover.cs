@@ -30,6 +30,7 @@ namespace ValheimCN
         private static readonly List<object> Registered = new List<object>();
         private static readonly HashSet<string> OfficialTokens = new HashSet<string>(StringComparer.Ordinal);
         private static readonly HashSet<string> Done = new HashSet<string>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, string> Written = new Dictionary<string, string>(StringComparer.Ordinal);
         private static readonly Dictionary<string, string> ChainZhCache = new Dictionary<string, string>(StringComparer.Ordinal);
 
         // 官方 token 快照是否已取
@@ -144,6 +145,7 @@ namespace ValheimCN
             // Jotunn rewrites the game's table from the mod tables, so everything is written again
             // once it is done.
             Done.Clear();
+            Written.Clear();
             _dirty = true;
         }
 
@@ -241,12 +243,13 @@ namespace ValheimCN
                 if (!_installed) return;
             }
             SweepLocalizations();
+            // 启用汉化 off or an English game: what was written goes back to the text Jotunn had
+            // put there, and the work waits for the switch.
+            if (!LocEngine.ShouldTranslate()) { RestoreWritten(); return; }
             if (!_dirty) return;
             // With the takeover turned off, the pending work is thrown away instead of queued.
             // Instances registered meanwhile are still kept in Registered.
             if (ValheimCNPlugin.CfgJotunnTakeover == null || !ValheimCNPlugin.CfgJotunnTakeover.Value) { _dirty = false; return; }
-            // 启用汉化 off or an English game: nothing is written, and the work waits for the switch.
-            if (!LocEngine.ShouldTranslate()) return;
             // A thrown flush also clears the dirty flag, so a failing state is not retried every
             // frame.
             try { Flush(); }
@@ -322,7 +325,7 @@ namespace ValheimCN
                             // every flush. This also blocks step 2 from writing the mod's own
                             // Chinese for that token.
                             if (!SlotsSafe(eng, dst)) { Done.Add(guid + "\0" + src); skippedCore++; continue; } // {0} 槽保护
-                            dict[src] = dst; Done.Add(guid + "\0" + src); patched++;
+                            Write(dict, src, dst); Done.Add(guid + "\0" + src); patched++;
                         }
                     }
 
@@ -339,7 +342,7 @@ namespace ValheimCN
                         // The slot check applies only when an English source exists. Chinese for a
                         // token with no English entry is written unchecked.
                         if (!string.IsNullOrEmpty(en2) && !SlotsSafe(en2, zh)) { Done.Add(guid + "\0" + src); skippedCore++; continue; }
-                        dict[src] = zh; Done.Add(guid + "\0" + src); reapplied++;
+                        Write(dict, src, zh); Done.Add(guid + "\0" + src); reapplied++;
                     }
             }
 
@@ -358,6 +361,26 @@ namespace ValheimCN
                 ValheimCNPlugin.Log("Jotunn 语言表接管：" + total + " 个 MOD，写入 " + (patched + reapplied) + " 条"
                     + "（本插件译文 " + patched + " / MOD 自带中文 " + reapplied + "）"
                     + (skippedCore > 0 ? "，跳过占位符不安全 " + skippedCore + " 条" : "") + "。");
+        }
+
+        // 写入引擎表，并记下被覆盖的原值（null = 原本没有这个键）
+        private static void Write(Dictionary<string, string> dict, string key, string value)
+        {
+            string was;
+            if (!Written.ContainsKey(key)) Written[key] = dict.TryGetValue(key, out was) ? was : null;
+            dict[key] = value;
+        }
+
+        // 把写过的键还原成写入前的值；之后一旦重新启用，整表重灌
+        private static void RestoreWritten()
+        {
+            if (Written.Count == 0) return;
+            var dict = Localization.instance != null ? _fTranslations?.GetValue(Localization.instance) as Dictionary<string, string> : null;
+            if (dict != null)
+                foreach (var kv in Written) { if (kv.Value == null) dict.Remove(kv.Key); else dict[kv.Key] = kv.Value; }
+            Written.Clear();
+            Done.Clear();
+            _dirty = true;
         }
 
         // 发现并登记 Jotunn 本地化表

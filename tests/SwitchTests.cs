@@ -19,8 +19,13 @@ namespace ValheimCN.Tests
         static void AllStayEnglishThenTranslate(System.Action<System.Action> off, string token)
         {
             Cool.SetLabel("Open Map");   // translated and remembered while on
+            Cool.AddLanguageTable("{ \"" + token + "_on\": \"Hello from Jotunn\" }", null);
+            Game.Frames(3);
+            Assert.Equal("来自 Jotunn 的问候", Localization.instance.Localize("$" + token + "_on"));
             off(() =>
             {
+                Game.Frames();
+                Assert.Equal("Hello from Jotunn", Localization.instance.Localize("$" + token + "_on"));
                 Cool.SetLabel("Open Map");
                 Assert.Equal("Open Map", Cool.Label.text);
                 Cool.SetTmp("Deals 12 damage to Cool Sword");
@@ -47,6 +52,7 @@ namespace ValheimCN.Tests
             Assert.Equal("酷炫神龛", CoolHud.Shown);
             Game.Frames(3);
             Assert.Equal("地图标记", Localization.instance.Localize("$" + token));
+            Assert.Equal("来自 Jotunn 的问候", Localization.instance.Localize("$" + token + "_on"));
         }
 
         [Fact]
