@@ -189,9 +189,9 @@ namespace ValheimCN
                             reverse[stripped] = reverse.ContainsKey(stripped) ? null : e.Key;
                         }
                     }
-                    // An exact ordinal match is required, so a description edited in any way is
-                    // left untouched.
-                    if (!reverse.TryGetValue(desc.Description, out string hit) || string.IsNullOrEmpty(hit))
+                    // An exact ordinal match of the body without its sync tail is required, so a
+                    // description edited in any other way is left untouched.
+                    if (!reverse.TryGetValue(ModDictionary.StripSyncTail(desc.Description), out string hit) || string.IsNullOrEmpty(hit))
                         continue; // 这一条不是我们的译文，不归我们管
                     original = hit;
                 }

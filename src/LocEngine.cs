@@ -131,6 +131,7 @@ namespace ValheimCN
 
         internal static int DictCount => Dicts.Count;
         internal static int PendingDictCount => _pendingDictFiles.Count;
+        internal static ICollection<string> PendingDictBases => _pendingDictFiles.Keys;
         internal static IList<ModDictionary> AllDicts => Dicts;
 
         internal static int EntryCount
@@ -761,8 +762,8 @@ namespace ValheimCN
         internal static void RefreshActiveState()
         {
             // Newly loaded dictionaries can change results that were computed without them, so all
-            // caches are cleared.
-            if (SweepPending() > 0) ClearCaches();
+            // caches are cleared; their rule problems are written out as at start-up.
+            if (SweepPending() > 0) { ClearCaches(); Diagnostics.Flush(DictDir); }
             bool anyInactive = false;
             PluginNameOverrides.Clear();
             foreach (var d in Dicts)

@@ -83,7 +83,7 @@ namespace ValheimCN
         internal static void BuildLocalized(RectTransform content)
         {
             var dicts = LocEngine.Dictionaries;
-            if (dicts == null || dicts.Count == 0)
+            if (dicts == null || dicts.Count == 0 && LocEngine.PendingDictCount == 0)
             {
                 EmptyHint(content, "还没有安装任何汉化词典。", "把词典 JSON 放进 BepInEx/config/ValheimCN/ 后重启游戏。");
                 SetContentHeight(content, -170f, 8f);
@@ -92,7 +92,7 @@ namespace ValheimCN
 
             float w = W(content);
 
-            int hidden = 0;                          // 没生效的词典数，底部提示里提一句
+            int hidden = LocEngine.PendingDictCount; // 没生效的词典数（含待其 MOD 加载的），底部提示里提一句
             var shown = new List<ModDictionary>();
             for (int i = 0; i < dicts.Count; i++)
             {
@@ -250,6 +250,8 @@ namespace ValheimCN
                 for (int i = 0; i < dicts.Count; i++)
                     if (!dicts[i].Active) inactive.Add(dicts[i]);
             }
+            // 待其 MOD 加载的词典没有读过，只知道文件基名。
+            foreach (string b in LocEngine.PendingDictBases) inactive.Add(new ModDictionary { TargetName = b });
 
             if (inactive.Count == 0)
             {

@@ -59,6 +59,11 @@ namespace ValheimCN.Tests
             config.Save();
             Assert.Equal("Enable or disable the mod. [Synced with Server]", entry.Description.Description);
             Assert.Contains("## Enable or disable the mod. [Synced with Server]", File.ReadAllText(config.ConfigFilePath));
+            // No English was ever seen for this entry: it is found by its Chinese body, sync tail and all.
+            ConfigEntryBase tailed = config.Bind("1 - General", "Tailed", true, "启用或禁用本模组。[已与服务器同步]");
+            config.Save();
+            Assert.Equal("Enable or disable the mod. [Synced with Server]", tailed.Description.Description);
+            Assert.DoesNotContain("已与服务器同步", File.ReadAllText(config.ConfigFilePath));
         }
     }
 }

@@ -26,6 +26,7 @@ namespace ValheimCN.Tests
                 Game.Frames(10);
                 Assert.Equal(loaded + 1, (int)Game.Internal("LocEngine", "DictCount"));
                 Assert.Equal(0, (int)Game.Internal("LocEngine", "PendingDictCount"));
+                Assert.Contains("正则无效\tLateMod\t([Late", File.ReadAllText(Path.Combine(_game.DictDir, "_diagnostics.txt")));
             }
             finally
             {

@@ -34,9 +34,13 @@ namespace ValheimCN.Tests
                 Assert.Contains("已生效·有新版", localized);
                 Assert.Contains(localized, t => t.StartsWith("词条 ") && t.Contains("模板 6") && t.Contains("配置说明 10"));
                 Assert.Contains(localized, t => t.Contains("「MOD 有新版」：酷炫模组（CoolMod） 出了新版本"));
+                // Missing's dictionary was read; LateMod's waits unread for its mod.
+                Assert.Contains(localized, t => t.StartsWith("另有 2 份词典未生效"));
 
                 Click(Panel, "未生效");
-                Assert.Contains("缺席的模组", Game.Texts(Panel));
+                var inactive = Game.Texts(Panel);
+                Assert.Contains("缺席的模组", inactive);
+                Assert.Contains("Example.LateMod", inactive);
 
                 Click(Panel, "请求汉化");
                 var request = Game.Texts(Panel);
