@@ -296,7 +296,7 @@ namespace ValheimCN
 		/// </summary>
 		internal static bool ReadingOriginal;
 
-		private static string Original(MethodInfo getter, object entry)
+		internal static string Original(MethodInfo getter, object entry)
 		{
 			ReadingOriginal = true;
 			try

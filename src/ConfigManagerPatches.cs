@@ -203,7 +203,7 @@ internal static class ConfigManagerPatches
         string? guid = GuidOf(__instance);
         // 按 cfg 三段式精确判：分组名 == 条目名属常态，整串字典会把分组的译文误配给同名的
         // 条目键名；先试三段式，未收录再退整串查。
-        string? section = _categoryGetter is not null ? _categoryGetter.GetValue(__instance, null) as string : null;
+        string? section = _categoryGetter is not null ? CmStaticLocalizer.Original(_categoryGetter.GetMethod!, __instance) : null;
         // The section-aware lookup goes first because a section and a key often share a name; the
         // plain-name lookup is only the fallback.
         string? cn = LocEngine.ConfigNameAtPath(guid, section, body)
@@ -304,10 +304,9 @@ internal static class ConfigManagerPatches
 
         string? guid = GuidOf(__instance);
         // 三段式：按 (分组, 条目名) 精确查，未收录再退整串描述查。
-        string? section = _categoryGetter is not null ? _categoryGetter.GetValue(__instance, null) as string : null;
-        // This read goes through the patched DispName getter, so it may return the translated name
-        // rather than the raw key.
-        string? dispName = _getDispNameGetter is not null ? _getDispNameGetter.GetValue(__instance, null) as string : null;
+        string? section = _categoryGetter is not null ? CmStaticLocalizer.Original(_categoryGetter.GetMethod!, __instance) : null;
+        // Section and name are read untranslated, so the path lookup starts from the English keys.
+        string? dispName = _getDispNameGetter is not null ? CmStaticLocalizer.Original(_getDispNameGetter.GetMethod!, __instance) : null;
         string? cn = LocEngine.ConfigDescriptionAtPath(guid, section, dispName)
                      ?? LocEngine.ConfigDescription(guid, __result);
         if (!string.IsNullOrEmpty(cn))

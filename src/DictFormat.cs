@@ -268,7 +268,7 @@ namespace ValheimCN
                     {
                         foreach (var pr in bl)
                         {
-                            var eo = pr.Value as JObject;
+                            var eo = (pr.Value as JObject)?["fields"] as JObject;
                             if (eo == null) continue;
                             foreach (var fp in eo)
                             {

@@ -129,7 +129,7 @@ namespace ValheimCN
             {
                 if (__instance == null) return;
                 for (int i = 0; i < Registered.Count; i++)
-                    if (Registered[i] == __instance) { _dirty = true; return; }
+                    if (Registered[i] == __instance) { _dirty = true; _tokenOwnerStamp = -1; return; }
                 Registered.Add(__instance);
                 _dirty = true;
             }
@@ -546,8 +546,9 @@ namespace ValheimCN
         // 登记实例数变化时重建 token → 所属 MOD 表；被多处登记的 token 标记为冲突
         private static void RebuildTokenOwners()
         {
-            // Registered only grows, so the count works as a change stamp. A new instance forces a
-            // full rebuild, and an unchanged count reuses the previous maps.
+            // Registered only grows, so the count works as a change stamp. A new instance, or new
+            // tokens in a known one (the stamp is reset), force a full rebuild; otherwise the
+            // previous maps are reused.
             if (_tokenOwnerStamp == Registered.Count) return;
             _tokenOwnerStamp = Registered.Count;
             _tokenOwner.Clear();

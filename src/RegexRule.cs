@@ -507,7 +507,7 @@ namespace ValheimCN
 
         private string BuildOutputTranslated(Match m)
         {
-            string rep = Replacement ?? "";
+            string rep = CleanReplacement();
             System.Text.StringBuilder sb = new System.Text.StringBuilder(rep.Length + 24);
             int lastEnd = 0;
             foreach (Match p in Placeholder.Matches(rep))
@@ -610,10 +610,10 @@ namespace ValheimCN
             Match m = _templateRegexSub.Match(text);
             if (!m.Success) return false;
             // The sub arm needs a span of at least 24 chars. Unless the template itself is
-            // multi-line, the span must also contain a line break. Only the first match is
+            // multi-line, the text must also contain a line break. Only the first match is
             // replaced.
             if (m.Value.Length < MultiLineMinLen) return false;
-            if (!IsMultiLine && m.Value.IndexOf('\n') < 0) return false;
+            if (!IsMultiLine && text.IndexOf('\n') < 0) return false;
             if (Homes != null
                 && Homes.Length > 0
                 && !HostScope.Matches(Homes, Template, Owner != null && Owner.InAttributedPass))
@@ -683,9 +683,9 @@ namespace ValheimCN
                 {
                     if (_slotIndexes[k] == n) { gi = k; break; }
                 }
-                // References are 1-based: the k-th template slot becomes "$k+1".
+                // References are 1-based: the k-th template slot becomes "${k+1}".
                 if (gi >= 0)
-                    return "$" + (gi + 1);
+                    return "${" + (gi + 1) + "}";
                 return "";
             });
         }

@@ -322,7 +322,7 @@ namespace ValheimCN
                 string text = builder.ToString();
                 Component owner = __instance as Component;
                 string translated;
-                string outcome = "miss";
+                string outcome = null;
                 if (!TryGetLast(__instance, text, out translated))
                 {
                     translated = LocEngine.SanitizeOutput(text, LocEngine.TranslateTracked(text, owner, out outcome));

@@ -91,7 +91,9 @@ namespace ValheimCN
             Text t = Label(parent, name, text, size, color, anchor);
             t.resizeTextForBestFit = true;
             // Best fit shrinks text from size down to minSize to fit the rect; it never grows past
-            // size.
+            // size. It acts only when the text wraps and is truncated, not while it overflows.
+            t.horizontalOverflow = HorizontalWrapMode.Wrap;
+            t.verticalOverflow = VerticalWrapMode.Truncate;
             t.resizeTextMaxSize = size;
             t.resizeTextMinSize = minSize;
             return t;

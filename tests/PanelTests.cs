@@ -32,7 +32,7 @@ namespace ValheimCN.Tests
                 var localized = Game.Texts(Panel);
                 Assert.Contains("酷炫模组（CoolMod）", localized);
                 Assert.Contains("已生效·有新版", localized);
-                Assert.Contains(localized, t => t.StartsWith("词条 ") && t.Contains("模板 6") && t.Contains("配置说明 10"));
+                Assert.Contains(localized, t => t.StartsWith("词条 ") && t.Contains("模板 8") && t.Contains("配置说明 10"));
                 Assert.Contains(localized, t => t.Contains("「MOD 有新版」：酷炫模组（CoolMod） 出了新版本"));
                 // Missing's dictionary was read; LateMod's waits unread for its mod.
                 Assert.Contains(localized, t => t.StartsWith("另有 2 份词典未生效"));

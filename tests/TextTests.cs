@@ -32,6 +32,8 @@ namespace ValheimCN.Tests
         [InlineData("[1/3] Open Map", "【1/3】打开地图")]
         [InlineData("Stamina regen: 5%\nCarry weight: +10", "耐力恢复：5%\n负重：+10")]
         [InlineData("Cool Sword\nStamina regen: 5%\nCarry weight: +10", "酷炫之剑\n耐力恢复：5%\n负重：+10")]
+        [InlineData("Open Map\n> Health 10 Stamina 20 Eitr 5", "打开地图\n> 生命 10 耐力 20 艾特 5")]
+        [InlineData("Recharge in 5 seconds", "5 秒后充能")]
         [InlineData("[Open Map]", "[打开地图]")]
         [InlineData("Level 7", "等级 7")]
         [InlineData("N", "北")]
