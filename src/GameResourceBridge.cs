@@ -186,23 +186,23 @@ namespace ValheimCN
                 if (o == null) continue;
                 string nm = GetField(o, "m_name") as string;
                 // prefab 的本地化名：从已入表的预制查（Build 顺序保证 prefabs 已先入表）
-                string jp = null;
+                string prefabZh = null;
                 string pref = GetField(o, "m_prefabName") as string;
                 if (!string.IsNullOrEmpty(pref))
                 {
                     // Tries m_prefabName first, then falls back to m_prefab's Name property.
-                    jp = Lookup(Norm(pref));
+                    prefabZh = Lookup(Norm(pref));
                 }
-                if (jp == null)
+                if (prefabZh == null)
                 {
-                    object pref2 = GetField(o, "m_prefab");
-                    string alt = pref2 != null ? GetProp(pref2, "Name") as string : null;
-                    if (!string.IsNullOrEmpty(alt)) jp = Lookup(Norm(alt));
+                    object prefabRef = GetField(o, "m_prefab");
+                    string alt = prefabRef != null ? GetProp(prefabRef, "Name") as string : null;
+                    if (!string.IsNullOrEmpty(alt)) prefabZh = Lookup(Norm(alt));
                 }
-                if (string.IsNullOrEmpty(jp) || string.IsNullOrEmpty(nm)) continue;
+                if (string.IsNullOrEmpty(prefabZh) || string.IsNullOrEmpty(nm)) continue;
                 // The location's display name borrows the translation of its prefab. Example: a
                 // location whose prefab normalizes to an item key gets that item's Chinese name.
-                Add(Norm(nm), jp);
+                Add(Norm(nm), prefabZh);
             }
         }
 

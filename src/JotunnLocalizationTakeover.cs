@@ -282,7 +282,7 @@ namespace ValheimCN
             int total = 0;
             int patched = 0;
             int reapplied = 0;
-            int skippedCore = 0;
+            int skippedUnsafe = 0;
             bool sawInactive = false;
 
             for (int i = 0; i < Registered.Count; i++)
@@ -310,22 +310,22 @@ namespace ValheimCN
                 if (en != null)
                     foreach (var kv in en)
                     {
-                        string src = kv.Key, eng = kv.Value;
-                        if (string.IsNullOrEmpty(src) || string.IsNullOrEmpty(eng)) continue;
-                        if (IsMetaToken(src)) continue; // 元数据键不翻译
-                        if (OfficialTokens.Contains(src)) continue;
+                        string token = kv.Key, eng = kv.Value;
+                        if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(eng)) continue;
+                        if (IsMetaToken(token)) continue; // 元数据键不翻译
+                        if (OfficialTokens.Contains(token)) continue;
                         // The key is the guid, a NUL and the token, so each mod's token is written
                         // once per session. Later changes to that mod's table for the same token
                         // are ignored.
-                        if (Done.Contains(guid + "\0" + src)) continue;
+                        if (Done.Contains(guid + "\0" + token)) continue;
                         string dst = OurTranslate(d, eng);
                         if (dst != null && dst != eng)
                         {
                             // An unsafe translation is still marked done, so it is not retried
                             // every flush. This also blocks step 2 from writing the mod's own
                             // Chinese for that token.
-                            if (!SlotsSafe(eng, dst)) { Done.Add(guid + "\0" + src); skippedCore++; continue; } // {0} 槽保护
-                            Write(dict, src, dst); Done.Add(guid + "\0" + src); patched++;
+                            if (!SlotsSafe(eng, dst)) { Done.Add(guid + "\0" + token); skippedUnsafe++; continue; } // {0} 槽保护
+                            Write(dict, token, dst); Done.Add(guid + "\0" + token); patched++;
                         }
                     }
 
@@ -333,16 +333,16 @@ namespace ValheimCN
                 if ((ValheimCNPlugin.CfgJotunnOfficialFill == null || ValheimCNPlugin.CfgJotunnOfficialFill.Value) && cn != null)
                     foreach (var kv in cn)
                     {
-                        string src = kv.Key, zh = kv.Value;
-                        if (string.IsNullOrEmpty(src) || string.IsNullOrEmpty(zh)) continue;
-                        if (IsMetaToken(src)) continue;
-                        if (OfficialTokens.Contains(src)) continue;
-                        if (Done.Contains(guid + "\0" + src)) continue;
-                        string en2 = null; en?.TryGetValue(src, out en2);
+                        string token = kv.Key, zh = kv.Value;
+                        if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(zh)) continue;
+                        if (IsMetaToken(token)) continue;
+                        if (OfficialTokens.Contains(token)) continue;
+                        if (Done.Contains(guid + "\0" + token)) continue;
+                        string english = null; en?.TryGetValue(token, out english);
                         // The slot check applies only when an English source exists. Chinese for a
                         // token with no English entry is written unchecked.
-                        if (!string.IsNullOrEmpty(en2) && !SlotsSafe(en2, zh)) { Done.Add(guid + "\0" + src); skippedCore++; continue; }
-                        Write(dict, src, zh); Done.Add(guid + "\0" + src); reapplied++;
+                        if (!string.IsNullOrEmpty(english) && !SlotsSafe(english, zh)) { Done.Add(guid + "\0" + token); skippedUnsafe++; continue; }
+                        Write(dict, token, zh); Done.Add(guid + "\0" + token); reapplied++;
                     }
             }
 
@@ -357,10 +357,10 @@ namespace ValheimCN
             }
             else _retries = 0;
 
-            if (patched + reapplied > 0 || skippedCore > 0)
+            if (patched + reapplied > 0 || skippedUnsafe > 0)
                 ValheimCNPlugin.Log("Jotunn 语言表接管：" + total + " 个 MOD，写入 " + (patched + reapplied) + " 条"
                     + "（本插件译文 " + patched + " / MOD 自带中文 " + reapplied + "）"
-                    + (skippedCore > 0 ? "，跳过占位符不安全 " + skippedCore + " 条" : "") + "。");
+                    + (skippedUnsafe > 0 ? "，跳过占位符不安全 " + skippedUnsafe + " 条" : "") + "。");
         }
 
         // 写入引擎表，并记下被覆盖的原值（null = 原本没有这个键）

@@ -26,7 +26,7 @@ namespace ValheimCN
 		/// never retry or double-patch it. Points that could not be located stay out of this set so
 		/// they are tried again.
 		/// </summary>
-		private static readonly HashSet<string> Patched = new HashSet<string>(StringComparer.Ordinal);
+		private static readonly HashSet<string> Handled = new HashSet<string>(StringComparer.Ordinal);
 		private static bool _done;
 		private static float _nextTry;
 		/// <summary>
@@ -40,7 +40,7 @@ namespace ValheimCN
 		private const float ReportAfterSec = 20f;
 		private static int _tries;
 		private static int _patched;
-		private static int _unresolved;
+		private static int _failedPatches;
 		private static int _skipped;
 		private static int _candidates;
 		private static int _pending;
@@ -131,11 +131,11 @@ namespace ValheimCN
 			}
 			int pending = 0;
 			// Stops once MaxPoints patches exist in total. Points left unvisited stay outside
-			// Patched, so the "all done" test below fails and the deadline ends the retries.
+			// Handled, so the "all done" test below fails and the deadline ends the retries.
 			for (int i = 0; i < points.Count && _patched < MaxPoints; i++)
 			{
 				string p = points[i];
-				if (Patched.Contains(p))
+				if (Handled.Contains(p))
 				{
 					continue;
 				}
@@ -144,14 +144,14 @@ namespace ValheimCN
 				if (!SplitPoint(p, out typeName, out methodName))
 				{
 					_skipped++;
-					Patched.Add(p);
+					Handled.Add(p);
 					continue;
 				}
 				// 编译器生成名 / 静态构造器 / 诊断类方法——计入跳过、不挂。
 				if (!IsSafePoint(typeName, methodName))
 				{
 					_skipped++;
-					Patched.Add(p);
+					Handled.Add(p);
 					continue;
 				}
 				MethodInfo m = ResolveStringMethod(typeName, methodName);
@@ -168,20 +168,20 @@ namespace ValheimCN
 						"Postfix",
 						BindingFlags.Static | BindingFlags.NonPublic));
 					_harmony.Patch(m, postfix: post);
-					Patched.Add(p);
+					Handled.Add(p);
 					_patched++;
 				}
 				catch (Exception)
 				{
-					_unresolved++; // 这一个走不通，不阻塞其余的。
-					Patched.Add(p);
+					_failedPatches++; // 这一个走不通，不阻塞其余的。
+					Handled.Add(p);
 				}
 			}
 			// Counts only this round's misses; points resolved in earlier rounds are already in
-			// Patched.
+			// Handled.
 			_pending = pending;
 			// 「全部收口」= 没有定位不上的，且每个候选都已处理过。
-			return pending == 0 && Patched.Count >= points.Count;
+			return pending == 0 && Handled.Count >= points.Count;
 		}
 
 		private static bool DictionariesLoaded()
@@ -305,7 +305,7 @@ namespace ValheimCN
 					continue;
 				}
 				MethodInfo hit = null;
-				int nm = 0;
+				int matchCount = 0;
 				try
 				{
 					// DeclaredOnly means inherited methods are not found, so the point must name
@@ -318,7 +318,7 @@ namespace ValheimCN
 							&& ms[i].ReturnType == typeof(string))
 						{
 							hit = ms[i];
-							nm++;
+							matchCount++;
 						}
 					}
 				}
@@ -326,11 +326,11 @@ namespace ValheimCN
 				{
 					continue;
 				}
-				if (nm == 1)
+				if (matchCount == 1)
 				{
 					return hit;
 				}
-				if (nm > 1)
+				if (matchCount > 1)
 				{
 					return null; // 同名多个 string 返回的重载：选不中目标，不猜。
 				}
@@ -366,7 +366,7 @@ namespace ValheimCN
 		{
 			ValheimCNPlugin.Log(
 				"[点直取] 点级返回值通道：候选 " + _candidates + " 个点 / 已挂 " + _patched + " 个"
-				+ "（跳过 " + _skipped + " / 挂载失败 " + _unresolved + " / 未定位 " + _pending + " / 尝试 " + _tries + " 轮）"
+				+ "（跳过 " + _skipped + " / 挂载失败 " + _failedPatches + " / 未定位 " + _pending + " / 尝试 " + _tries + " 轮）"
 				+ "  —— 治「无字面量锚」的拼接方法（串层结构上无解）。");
 		}
 	}
