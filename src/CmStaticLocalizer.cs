@@ -217,8 +217,8 @@ namespace ValheimCN
 			{
 				// Example: "!Enable" is looked up as "Enable" and written back as "!" plus the
 				// translation.
-				bool red = originalName[0] == '!';
-				string bareName = red ? originalName.Substring(1) : originalName;
+				bool hasBang = originalName[0] == '!';
+				string bareName = hasBang ? originalName.Substring(1) : originalName;
 				// Skips a name with no ASCII letters after the "!" is stripped.
 				if (ContainsAsciiLetter(bareName))
 				{
@@ -230,7 +230,7 @@ namespace ValheimCN
 					}
 					if (!string.IsNullOrEmpty(translated))
 					{
-						_setDispName.Invoke(entry, new object[] { red ? "!" + translated : translated });
+						_setDispName.Invoke(entry, new object[] { hasBang ? "!" + translated : translated });
 						WrittenCount++;
 					}
 				}
@@ -239,15 +239,15 @@ namespace ValheimCN
 			string originalDesc = Original(_getDescription, entry);
 			if (!string.IsNullOrEmpty(originalDesc) && ContainsAsciiLetter(originalDesc))
 			{
-				string descBare = null;
+				string bareName = null;
 				if (!string.IsNullOrEmpty(originalName))
 				{
 					// The description is first looked up by path using the original name. It falls
 					// back to looking up the description text itself when there is no name or no
 					// path hit.
-					descBare = originalName[0] == '!' ? originalName.Substring(1) : originalName;
+					bareName = originalName[0] == '!' ? originalName.Substring(1) : originalName;
 				}
-				string translated = string.IsNullOrEmpty(descBare) ? null : LocEngine.ConfigDescriptionAtPath(guid, category, descBare);
+				string translated = string.IsNullOrEmpty(bareName) ? null : LocEngine.ConfigDescriptionAtPath(guid, category, bareName);
 				if (translated == null)
 				{
 					translated = LocEngine.ConfigDescription(guid, originalDesc);
@@ -313,8 +313,7 @@ namespace ValheimCN
 		{
 			try
 			{
-				object info = _pluginInfoGetter.GetValue(entry, null);
-				BepInPlugin meta = info as BepInPlugin;
+				BepInPlugin meta = _pluginInfoGetter.GetValue(entry, null) as BepInPlugin;
 				return meta != null ? meta.GUID : null;
 			}
 			catch (Exception)
@@ -365,7 +364,7 @@ namespace ValheimCN
 			{
 				// Takes the first live instance found; the caller caches it in _managerInstance.
 				UnityEngine.Object obj = UnityEngine.Object.FindObjectOfType(manager);
-				return obj != null ? (object)obj : null;
+				return obj != null ? obj : null;
 			}
 			catch (Exception)
 			{

@@ -200,15 +200,15 @@ namespace ValheimCN
 
                 // 把换行压成空格。
                 original = original.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
-                bool ok = false;
+                bool hasControlChar = false;
                 for (int c = 0; c < original.Length; c++)
                 {
                     // The check runs after newlines are flattened, so any character below 32 still
                     // present, such as a tab or NUL, makes the entry be skipped rather than
                     // written.
-                    if (original[c] < 32) { ok = true; break; }
+                    if (original[c] < 32) { hasControlChar = true; break; }
                 }
-                if (ok) continue; // 清洗后还有控制字符，不写入
+                if (hasControlChar) continue; // 清洗后还有控制字符，不写入
                 if (TrySetDescription(entry, original)) n++;
             }
             return n;

@@ -26,7 +26,7 @@ internal static class ConfigManagerPatches
 
     private static PropertyInfo? _pluginInfoGetter;
     private static PropertyInfo? _categoryGetter;
-    private static PropertyInfo? _getDispNameGetter;
+    private static PropertyInfo? _dispNameGetter;
 
     // 插件有可能被 ConfigurationManager 收集得比本插件晚（目录顺序不定），Awake 那一次拿不到它的类型。
     // 之后每隔几秒补挂一次，免去「换个布局顺序就全军覆没」的隐藏条件。
@@ -86,11 +86,11 @@ internal static class ConfigManagerPatches
             // and the section and name lookups check for null and just skip that piece.
             _pluginInfoGetter = settingEntryBase.GetProperty("PluginInfo", BindingFlags.Instance | BindingFlags.Public);
             _categoryGetter = settingEntryBase.GetProperty("Category", BindingFlags.Instance | BindingFlags.Public);
-            _getDispNameGetter = settingEntryBase.GetProperty("DispName", BindingFlags.Instance | BindingFlags.Public);
+            _dispNameGetter = settingEntryBase.GetProperty("DispName", BindingFlags.Instance | BindingFlags.Public);
 
             // 条目名 / 分组标题 / 悬停提示：UI 文字全走这几个 getter 绘制，改返回值就等于改了显示面。
             // 这几条是核心，必须成功；DispName 失败就是没挂上，下面依据它的结果决定是否重试。
-            bool inherited = Patch(harmony, AccessTools.Method(settingEntryBase, "get_DispName"),
+            bool dispNamePatched = Patch(harmony, AccessTools.Method(settingEntryBase, "get_DispName"),
                 null, nameof(DispNamePostfix));
             Patch(harmony, AccessTools.Method(settingEntryBase, "get_Category"),
                 null, nameof(CategoryPostfix));
@@ -125,7 +125,7 @@ internal static class ConfigManagerPatches
 
             // Only the DispName hook decides success; Category, Description and value patches that
             // fail just mean less is translated.
-            if (!inherited)
+            if (!dispNamePatched)
             {
                 return;
             }
@@ -198,8 +198,8 @@ internal static class ConfigManagerPatches
 
         // A leading '!' is kept outside the lookup and added back to the result, e.g. "!Speed"
         // becomes "!" followed by the translated body.
-        bool hide = __result[0] == '!';
-        string body = hide ? __result.Substring(1) : __result;
+        bool hasBang = __result[0] == '!';
+        string body = hasBang ? __result.Substring(1) : __result;
         string? guid = GuidOf(__instance);
         // 按 cfg 三段式精确判：分组名 == 条目名属常态，整串字典会把分组的译文误配给同名的
         // 条目键名；先试三段式，未收录再退整串查。
@@ -216,7 +216,7 @@ internal static class ConfigManagerPatches
 
         if (!string.IsNullOrEmpty(cn))
         {
-            __result = hide ? "!" + cn : cn;
+            __result = hasBang ? "!" + cn : cn;
         }
     }
 
@@ -306,7 +306,7 @@ internal static class ConfigManagerPatches
         // 三段式：按 (分组, 条目名) 精确查，未收录再退整串描述查。
         string? section = _categoryGetter is not null ? CmStaticLocalizer.Original(_categoryGetter.GetMethod!, __instance) : null;
         // Section and name are read untranslated, so the path lookup starts from the English keys.
-        string? dispName = _getDispNameGetter is not null ? CmStaticLocalizer.Original(_getDispNameGetter.GetMethod!, __instance) : null;
+        string? dispName = _dispNameGetter is not null ? CmStaticLocalizer.Original(_dispNameGetter.GetMethod!, __instance) : null;
         string? cn = LocEngine.ConfigDescriptionAtPath(guid, section, dispName)
                      ?? LocEngine.ConfigDescription(guid, __result);
         if (!string.IsNullOrEmpty(cn))

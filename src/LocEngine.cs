@@ -1137,7 +1137,7 @@ namespace ValheimCN
         {
             long t0 = PerfMeter.Now;
             try { return TranslateInner(text, host); }
-            finally { PerfMeter.AddTranslate(t0, 0); CountHitSource(); }
+            finally { PerfMeter.AddTranslate(t0, PerfMeter.KindUGui); CountHitSource(); }
         }
 
         internal static string TranslateTracked(string text, Component host, out string source)
@@ -1957,7 +1957,7 @@ namespace ValheimCN
         {
             long t0 = PerfMeter.Now;
             try { return TranslateGlobalOnlyInner(text); }
-            finally { PerfMeter.AddTranslate(t0, 1); }
+            finally { PerfMeter.AddTranslate(t0, PerfMeter.KindImguiGlobal); }
         }
 
         static string TranslateGlobalOnlyInner(string text)
@@ -2006,7 +2006,7 @@ namespace ValheimCN
         {
             long t0 = PerfMeter.Now;
             try { return TranslateAttributedOnlyInner(text); }
-            finally { PerfMeter.AddTranslate(t0, 2); }
+            finally { PerfMeter.AddTranslate(t0, PerfMeter.KindImguiValue); }
         }
 
         static string TranslateAttributedOnlyInner(string text)

@@ -348,9 +348,9 @@ namespace ValheimCN
                 ValheimCNPlugin.Log(string.Format(
                     "[性能] 近{0:F0}s：帧 {1}（Update 合计 {2:F1}ms / 峰值 {3:F2}ms）；翻译 {4} 次合计 {5:F1}ms（uGUI {6} 次/{7:F0}ms｜IMGUI 全局 {8} 次/{9:F0}ms｜值域 {10} 次/{11:F0}ms）",
                     WindowSeconds, _frames, updateMs, maxMs, _trCalls, trMs,
-                    _trKindCalls[0], Ticks2Ms(_trKindTicks[0]),
-                    _trKindCalls[1], Ticks2Ms(_trKindTicks[1]),
-                    _trKindCalls[2], Ticks2Ms(_trKindTicks[2])));
+                    _trKindCalls[KindUGui], Ticks2Ms(_trKindTicks[KindUGui]),
+                    _trKindCalls[KindImguiGlobal], Ticks2Ms(_trKindTicks[KindImguiGlobal]),
+                    _trKindCalls[KindImguiValue], Ticks2Ms(_trKindTicks[KindImguiValue])));
 
             // Counters reset whether or not a line was logged. The next window starts now, not at
             // the exact 10 s mark.
