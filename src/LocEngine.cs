@@ -356,13 +356,13 @@ namespace ValheimCN
             var toks = root["tokens"] as JObject;
             if (toks != null) foreach (var kv in toks)
             {
-                string tokSrc;
-                var o = kv.Value as JObject; tokSrc = o != null ? (string)o["zh"] : kv.Value?.ToString();
-                var tokO = kv.Value as JObject; string fwd = ForwardTarget(tokO != null ? (string)tokO["src"] : null);
+                string tokZh;
+                var o = kv.Value as JObject; tokZh = o != null ? (string)o["zh"] : kv.Value?.ToString();
+                string fwd = ForwardTarget(o != null ? (string)o["src"] : null);
                 // Tokens with an empty key, or with neither a forward target nor a translation,
                 // are skipped. A forward target takes priority over the translation.
-                if (string.IsNullOrEmpty(kv.Key) || (fwd == null && string.IsNullOrEmpty(tokSrc))) continue;
-                if (!string.Equals(tokSrc, kv.Key, StringComparison.Ordinal)) d.DeclaredTokens[kv.Key] = fwd ?? tokSrc;
+                if (string.IsNullOrEmpty(kv.Key) || (fwd == null && string.IsNullOrEmpty(tokZh))) continue;
+                if (!string.Equals(tokZh, kv.Key, StringComparison.Ordinal)) d.DeclaredTokens[kv.Key] = fwd ?? tokZh;
             }
             var oks = root["officialKeys"] as JArray;
             if (oks != null) foreach (var o in oks) { string k = (string)o; if (!string.IsNullOrEmpty(k)) d.OfficialKeys.Add(k); }
@@ -395,16 +395,16 @@ namespace ValheimCN
                     // fills a gap when exactly one side already has a translation; when both or
                     // neither do, nothing changes.
                     if (string.IsNullOrEmpty(k) || string.IsNullOrEmpty(v) || string.Equals(k, v, StringComparison.Ordinal)) continue;
-                    string estabK, estabV;
-                    bool kInGlobal = d.GlobalExact.TryGetValue(v, out estabK);
-                    bool kInLocal = d.GlobalExact.TryGetValue(k, out estabV);
-                    if (kInGlobal && !kInLocal)
+                    string vZh, kZh;
+                    bool vHasZh = d.GlobalExact.TryGetValue(v, out vZh);
+                    bool kHasZh = d.GlobalExact.TryGetValue(k, out kZh);
+                    if (vHasZh && !kHasZh)
                     {
-                        PutStringExact(d, k, estabK); filled++;
+                        PutStringExact(d, k, vZh); filled++;
                     }
-                    else if (kInLocal && !kInGlobal)
+                    else if (kHasZh && !vHasZh)
                     {
-                        PutStringExact(d, v, estabV); filled++;
+                        PutStringExact(d, v, kZh); filled++;
                     }
                 }
             }
@@ -431,12 +431,12 @@ namespace ValheimCN
                     var e = th.Value as JObject; if (e == null) continue;
                     if (type == "config")
                     {   // 配置项键形如「<节段路径>::<参数键>」；无域分隔则按通用条目折叠
-                        string prefabKey = th.Key;
-                        int domIdx = prefabKey.IndexOf("::", StringComparison.Ordinal);
+                        string configKey = th.Key;
+                        int domIdx = configKey.IndexOf("::", StringComparison.Ordinal);
                         // A config key with no "::", or with "::" at position 0, has no section
                         // path. It is treated as an ordinary entry instead.
-                        if (domIdx <= 0) { CollapseV4Generic(e, d, prefabKey); continue; }
-                        string prefabPath = prefabKey.Substring(0, domIdx), paramKey = prefabKey.Substring(domIdx + 2);
+                        if (domIdx <= 0) { CollapseV4Generic(e, d, configKey); continue; }
+                        string sectionPath = configKey.Substring(0, domIdx), paramKey = configKey.Substring(domIdx + 2);
                         foreach (var f in e)
                         {
                             if (f.Key == "name")
@@ -445,7 +445,7 @@ namespace ValheimCN
                                 // A config name is stored three ways: by parameter key, by section
                                 // path plus key, and as a local exact entry. It is not stored when
                                 // it equals the key.
-                                if (!string.IsNullOrEmpty(zhn) && !string.Equals(zhn, paramKey, StringComparison.Ordinal)) { d.ConfigNames[paramKey] = zhn; ModDictionary.PathTablePut(d.ConfigNamesByPath, prefabPath, paramKey, zhn); d.LocalExact[paramKey] = zhn; }
+                                if (!string.IsNullOrEmpty(zhn) && !string.Equals(zhn, paramKey, StringComparison.Ordinal)) { d.ConfigNames[paramKey] = zhn; ModDictionary.PathTablePut(d.ConfigNamesByPath, sectionPath, paramKey, zhn); d.LocalExact[paramKey] = zhn; }
                             }
                             else if (f.Key == "desc")
                             {
@@ -453,7 +453,7 @@ namespace ValheimCN
                                 if (fo != null)
                                 {
                                     string en = (string)fo["src"], cn = (string)fo["zh"];
-                                    if (!string.IsNullOrEmpty(en) && !string.IsNullOrEmpty(cn) && !string.Equals(en, cn, StringComparison.Ordinal)) { d.ConfigDescriptions[en] = cn; ModDictionary.PathTablePut(d.ConfigDescByPath, prefabPath, paramKey, cn); }
+                                    if (!string.IsNullOrEmpty(en) && !string.IsNullOrEmpty(cn) && !string.Equals(en, cn, StringComparison.Ordinal)) { d.ConfigDescriptions[en] = cn; ModDictionary.PathTablePut(d.ConfigDescByPath, sectionPath, paramKey, cn); }
                                 }
                             }
                             else if (f.Key.StartsWith("value:", StringComparison.Ordinal))
@@ -505,8 +505,7 @@ namespace ValheimCN
         static string V4ObjZh(JObject o, string objSrc = null)
         {
             if (o == null) return null;
-            string zh = (string)o["zh"];
-            return (zh == null) ? null : zh;
+            return (string)o["zh"];
         }
 
         static void PutStringExact(ModDictionary d, string src, string zh)
@@ -607,11 +606,11 @@ namespace ValheimCN
                 int idDomIdx = idPart.IndexOf("::", StringComparison.Ordinal);
                 if (idDomIdx > 0)
                 {
-                    string prefabPath = idPart.Substring(0, idDomIdx), paramKey = idPart.Substring(idDomIdx + 2);
+                    string sectionPath = idPart.Substring(0, idDomIdx), paramKey = idPart.Substring(idDomIdx + 2);
                     // A cfg: name field is stored by key, by path and as a local exact entry, like
                     // names in the objects tree.
-                    if (fieldName == "name") { d.ConfigNames[paramKey] = zh; ModDictionary.PathTablePut(d.ConfigNamesByPath, prefabPath, paramKey, zh); d.LocalExact[src] = zh; return; }
-                    if (fieldName == "desc") { d.ConfigDescriptions[src] = zh; ModDictionary.PathTablePut(d.ConfigDescByPath, prefabPath, paramKey, zh); return; }
+                    if (fieldName == "name") { d.ConfigNames[paramKey] = zh; ModDictionary.PathTablePut(d.ConfigNamesByPath, sectionPath, paramKey, zh); d.LocalExact[src] = zh; return; }
+                    if (fieldName == "desc") { d.ConfigDescriptions[src] = zh; ModDictionary.PathTablePut(d.ConfigDescByPath, sectionPath, paramKey, zh); return; }
                     if (fieldName == "value" || fieldName.StartsWith("value:", StringComparison.Ordinal)) { d.ConfigValues[src] = zh; return; }
                 }
             }
@@ -628,7 +627,7 @@ namespace ValheimCN
             var fa = o["faces"] as JArray; if (fa != null) for (int i = 0; i < fa.Count; i++) { string f = (string)fa[i]; if (!string.IsNullOrEmpty(f)) { if (set == null) set = new System.Collections.Generic.List<string>(); if (!set.Contains(f)) set.Add(f); } }
             var ho = o["homes"] as JArray;
             if (ho != null) for (int i = 0; i < ho.Count; i++) { string h = (string)ho[i]; if (!string.IsNullOrEmpty(h) && h.StartsWith("api:", StringComparison.Ordinal) && (set == null || !set.Contains(h))) { if (set == null) set = new System.Collections.Generic.List<string>(); set.Add(h); } }
-            return set == null ? (string[])null : set.ToArray();
+            return set == null ? null : set.ToArray();
         }
 
         static void ParseRegexArray(JArray arr, ModDictionary d, List<RegexRule> target)
@@ -683,8 +682,8 @@ namespace ValheimCN
                     }
                     continue;
                 }
-                try { string[] rh = null; var rha2 = rule["homes"] as JArray; if (rha2 != null && rha2.Count > 0) { rh = new string[rha2.Count]; for (int hi = 0; hi < rha2.Count; hi++) rh[hi] = (string)rha2[hi]; }
-                    (local ? d.LocalRegexes : target).Add(new RegexRule { Re = new Regex(pattern, RegexOptions.Compiled), Replacement = replacement, Owner = d, Chain = chain, Homes = rh, Faces = FacesOf(rule) }); }   // scope=local 的规则进本词典的 LocalRegexes
+                try { string[] homes = null; var ha = rule["homes"] as JArray; if (ha != null && ha.Count > 0) { homes = new string[ha.Count]; for (int hi = 0; hi < ha.Count; hi++) homes[hi] = (string)ha[hi]; }
+                    (local ? d.LocalRegexes : target).Add(new RegexRule { Re = new Regex(pattern, RegexOptions.Compiled), Replacement = replacement, Owner = d, Chain = chain, Homes = homes, Faces = FacesOf(rule) }); }   // scope=local 的规则进本词典的 LocalRegexes
                 catch (Exception ex) { Diagnostics.Note(Diagnostics.ShapeBadRegex, d.TargetName, pattern + "（" + ex.Message + "）"); }
             }
             // Rules without output are reported as one counted note per file rather than one per
@@ -1322,7 +1321,7 @@ namespace ValheimCN
                 // added is removed.
                 if (!string.IsNullOrEmpty(original))
                 {
-                    var origClose = CountSurplusTags(original);
+                    var origClose = CountSurplusClosers(original);
                     var origOpen = CountSurplusOpeners(original);
                     any = false;
                     foreach (string k in new List<string>(extraClose.Keys))
@@ -1442,7 +1441,7 @@ namespace ValheimCN
         }
 
         /// <summary>文本中闭标签多于开标签的数目（按标签名）。</summary>
-        static Dictionary<string, int> CountSurplusTags(string text)
+        static Dictionary<string, int> CountSurplusClosers(string text)
         {
             var opens = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var closes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
