@@ -191,14 +191,14 @@ namespace ValheimCN
             // Returns 0 without writing anything when either document is missing.
             if (doc == null || official == null) return 0;                  // 官标解析失败 → 静默跳过
             var srcZh = BuildSrcLookup(official, true, false);              // 仅字符串族
-            var byId = BuildSrcLookup(official, false, true);               // 仅 objects 族
+            var objSrcZh = BuildSrcLookup(official, false, true);           // 仅 objects 族
             // Both tables are null exactly when the official file is not schema 4, because
             // BuildSrcLookup returns null only then.
-            if (srcZh == null && byId == null) return 0;                    // 非格式 4 官标 → 静默跳过
+            if (srcZh == null && objSrcZh == null) return 0;                // 非格式 4 官标 → 静默跳过
 
-            // 旧版官标键 → (原文, 译文)；纯文本条目记入 fragPrev
+            // 旧版官标键 → (原文, 译文)；纯文本条目记入 plainPrev
             var prev = new Dictionary<string, KeyValuePair<string, string>>(System.StringComparer.Ordinal);
-            var fragPrev = new HashSet<string>(System.StringComparer.Ordinal);
+            var plainPrev = new HashSet<string>(System.StringComparer.Ordinal);
             var oldS = official["strings"] as JObject;
             if (oldS != null)
                 foreach (var pr in oldS)
@@ -206,7 +206,7 @@ namespace ValheimCN
                     string src, zh;
                     var ov = pr.Value as JObject;
                     if (ov != null) { src = (string)ov["src"] ?? pr.Key; zh = (string)ov["zh"]; }
-                    else { src = pr.Key; zh = pr.Value?.ToString(); fragPrev.Add(pr.Key); }
+                    else { src = pr.Key; zh = pr.Value?.ToString(); plainPrev.Add(pr.Key); }
                     if (!string.IsNullOrEmpty(src) && !string.IsNullOrEmpty(zh)) prev[pr.Key] = new KeyValuePair<string, string>(src, zh);
                 }
 
@@ -226,7 +226,7 @@ namespace ValheimCN
                     if (prev.TryGetValue(pr.Key, out old))
                     {
                         // 原文实质不同(非空白差异)则不按键沿用；纯文本旧条目直接沿用
-                        if ((fragPrev.Contains(pr.Key) || SrcEquivalent(src, old.Key)))
+                        if ((plainPrev.Contains(pr.Key) || SrcEquivalent(src, old.Key)))
                         { cur["zh"] = old.Value; n++; continue; }
                     }
                     if (srcZh != null)
@@ -241,7 +241,7 @@ namespace ValheimCN
 
             var objs = doc["objects"] as JObject;
             var oldObjs = official["objects"] as JObject;
-            if (byId != null && objs != null && oldObjs != null)
+            if (objSrcZh != null && objs != null && oldObjs != null)
                 foreach (var blk in objs)
                 {
                     var bl = blk.Value as JObject;
@@ -274,7 +274,7 @@ namespace ValheimCN
                             {
                                 var fo = fp.Value as JObject;
                                 string fz;
-                                if (fo != null && string.IsNullOrEmpty((string)fo["zh"]) && byId.TryGet((string)fo["src"], out fz))
+                                if (fo != null && string.IsNullOrEmpty((string)fo["zh"]) && objSrcZh.TryGet((string)fo["src"], out fz))
                                 { fo["zh"] = fz; n++; }
                             }
                         }
@@ -371,7 +371,7 @@ namespace ValheimCN
                             // key, for example "General::Volume" gives "Volume".
                             if (nm != null) t.Add(KeyTail(pr.Key), nm.ToString());  // name 原值即译文
                             else { var no = o["name"] as JObject; if (no != null) t.Add((string)no["src"] ?? KeyTail(pr.Key), (string)no["zh"]); }
-                            var dz2 = o["desc"] as JObject; if (dz2 != null) t.Add((string)dz2["src"], (string)dz2["zh"]);
+                            var desc = o["desc"] as JObject; if (desc != null) t.Add((string)desc["src"], (string)desc["zh"]);
                             // Value entries are indexed by the text after "value:", using either a
                             // bare string or an object's zh.
                             foreach (var vp in o) if (vp.Key.StartsWith("value:", System.StringComparison.Ordinal)) { var cv = vp.Value as JValue; t.Add(vp.Key.Substring(6), cv != null ? cv.ToString() : (string)(vp.Value as JObject)?["zh"]); }
@@ -569,23 +569,23 @@ namespace ValheimCN
         {
             if (doc == null || official == null) return 0;
             if ((int?)(official["meta"] as JObject)?["schema"] != 4) return 0;    // 旧格式 3 官标 → 静默跳过
-            var drd = doc["tokens"] as JObject;
-            var ord = official["tokens"] as JObject;
-            if (drd == null || ord == null) return 0;
+            var docTokens = doc["tokens"] as JObject;
+            var officialTokens = official["tokens"] as JObject;
+            if (docTokens == null || officialTokens == null) return 0;
             int n = 0;
-            foreach (var pr in drd)
+            foreach (var pr in docTokens)
             {
                 string dsrc, dzh, osrc, ozh;
                 if (!TokenField(pr.Value, pr.Key, out dsrc, out dzh)) continue;
                 if (!string.IsNullOrEmpty(dzh)) continue;                   // 既有译文绝不覆盖
-                if (!TokenField(ord[pr.Key], pr.Key, out osrc, out ozh) || string.IsNullOrEmpty(ozh)) continue;
+                if (!TokenField(officialTokens[pr.Key], pr.Key, out osrc, out ozh) || string.IsNullOrEmpty(ozh)) continue;
                 // A plain-text official token has no known source, so it is used without a source
                 // check.
-                if (!(ord[pr.Key] is JObject) || SrcEquivalent(osrc, dsrc))     // 纯文本 = 原文未知不校验
+                if (!(officialTokens[pr.Key] is JObject) || SrcEquivalent(osrc, dsrc))     // 纯文本 = 原文未知不校验
                 {
                     var dobj = pr.Value as JObject;
                     if (dobj != null) dobj["zh"] = ozh;
-                    else drd[pr.Key] = new JObject { ["src"] = dsrc ?? osrc, ["zh"] = ozh };
+                    else docTokens[pr.Key] = new JObject { ["src"] = dsrc ?? osrc, ["zh"] = ozh };
                     n++;
                 }
             }
@@ -607,9 +607,9 @@ namespace ValheimCN
                 foreach (var pr in officialStr)
                 {
                     string srcv, zhv;
-                    var ov2 = pr.Value as JObject;
-                    if (ov2 != null)
-                    { srcv = (string)ov2["src"] ?? pr.Key; zhv = (string)ov2["zh"]; }
+                    var ov = pr.Value as JObject;
+                    if (ov != null)
+                    { srcv = (string)ov["src"] ?? pr.Key; zhv = (string)ov["zh"]; }
                     else { var p = pr.Value as JValue; srcv = pr.Key; zhv = p?.ToString(); }
                     // Skips entries with no translation and entries whose translation just repeats
                     // the source.
@@ -624,8 +624,8 @@ namespace ValheimCN
                     if (ri != null)
                     {
                         var ro = ri as JObject;
-                        var z2 = ro != null ? (string)ro["zh"] : (ri as JValue)?.ToString();
-                        if (!string.IsNullOrEmpty(z2)) zhv = z2;
+                        var z = ro != null ? (string)ro["zh"] : (ri as JValue)?.ToString();
+                        if (!string.IsNullOrEmpty(z)) zhv = z;
                     }
                     // The from tag records the origin: templated ("{N}" slot), fragment-like, or
                     // plain.
@@ -654,19 +654,19 @@ namespace ValheimCN
                     if (d == null) { d = new JObject(); persistObj["config"] = d; }
                     foreach (var pr in cfg)
                     {
-                        if (d[pr.Key] == null && pr.Value is JObject vo2)
+                        if (d[pr.Key] == null && pr.Value is JObject vo)
                         {
-                            var bnV = vo2.DeepClone() as JObject;
-                            foreach (var vp in bnV)                           // 颜色码值条目改为空译文 {"src","zh":""}
+                            var entry = vo.DeepClone() as JObject;
+                            foreach (var vp in entry)                         // 颜色码值条目改为空译文 {"src","zh":""}
                             {
                                 if (!vp.Key.StartsWith("value:", System.StringComparison.Ordinal)) continue;
                                 var vs = (string)(vp.Value as JObject)?["src"];
                                 // Merged config values that are hex colors get an empty
                                 // translation, so colors are never translated.
                                 if (IsHexColorValue(vs ?? vp.Key.Substring("value:".Length)))
-                                    bnV[vp.Key] = new JObject { ["src"] = vs ?? vp.Key.Substring("value:".Length), ["zh"] = "" };
+                                    entry[vp.Key] = new JObject { ["src"] = vs ?? vp.Key.Substring("value:".Length), ["zh"] = "" };
                             }
-                            d[pr.Key] = bnV; cat++;
+                            d[pr.Key] = entry; cat++;
                         }
                     }
                 }
@@ -819,7 +819,7 @@ namespace ValheimCN
         static IEnumerable<string> PropLines(JObject o, int pad)
         {
             foreach (var pr in o)
-                yield return JTokenToKey(pr.Key) + ": " + Child(pr.Value, pad);
+                yield return QuoteKey(pr.Key) + ": " + Child(pr.Value, pad);
         }
 
         static IEnumerable<string> ItemLines(JArray a, int pad)
@@ -842,7 +842,7 @@ namespace ValheimCN
             {
                 if (!first) sb.Append(',');
                 first = false;
-                sb.Append(JTokenToKey(pr.Key)).Append(": ").Append(Scalar(pr.Value));
+                sb.Append(QuoteKey(pr.Key)).Append(": ").Append(Scalar(pr.Value));
             }
             sb.Append('}');
         }
@@ -867,7 +867,7 @@ namespace ValheimCN
             return true;
         }
 
-        static string JTokenToKey(string key)
+        static string QuoteKey(string key)
         {
             // Keys go through the library's own string quoting, while values use EscapeString. The
             // two escape forms can differ for the same text.

@@ -462,7 +462,7 @@ namespace ValheimCN
             if (_stopwordSkeleton && StopwordGateTrips(m)) return false;
             // At slot depth 2 or more, captures go in untranslated through m.Result, which stops
             // slot translation from nesting any further.
-            string resolved = _slotDepth < 2 ? BuildOutputTranslated(m) : m.Result(BuildOutput());
+            string resolved = _slotDepth < MaxSlotDepth ? BuildOutputTranslated(m) : m.Result(BuildOutput());
             // Output identical to the input counts as a miss, so nothing is stored.
             if (string.Equals(resolved, text, StringComparison.Ordinal)) return false;
             // Results are keyed by the full input text.
@@ -619,7 +619,7 @@ namespace ValheimCN
                 && !HostScope.Matches(Homes, Template, Owner != null && Owner.InAttributedPass))
                 return false;
             if (_stopwordSkeleton && StopwordGateTrips(m)) return false;
-            string frag = _slotDepth < 2 ? BuildOutputTranslated(m) : m.Result(BuildOutput());
+            string frag = _slotDepth < MaxSlotDepth ? BuildOutputTranslated(m) : m.Result(BuildOutput());
             if (string.IsNullOrEmpty(frag) || string.Equals(frag, m.Value, StringComparison.Ordinal))
                 return false;
             rebuilt = text.Substring(0, m.Index) + frag + text.Substring(m.Index + m.Length);
@@ -661,7 +661,7 @@ namespace ValheimCN
                 && !HostScope.Matches(Homes, Template, Owner != null && Owner.InAttributedPass))
                 return false;
             if (_stopwordSkeleton && StopwordGateTrips(m)) return false;
-            string frag = _slotDepth < 2 ? BuildOutputTranslated(m) : m.Result(BuildOutput());
+            string frag = _slotDepth < MaxSlotDepth ? BuildOutputTranslated(m) : m.Result(BuildOutput());
             if (string.IsNullOrEmpty(frag) || string.Equals(frag, m.Value, StringComparison.Ordinal))
                 return false;
             // spanLetters is set only on success.
@@ -727,7 +727,7 @@ namespace ValheimCN
                 realSkel += Template.Substring(pos).Trim().Length;
             }
             SkeletonLen = realSkel;
-            int qualRuns = 0;
+            int qualChars = 0;
             int qualMaxRun = 0;
             List<string> literalWords = new List<string>(4);
             {
@@ -744,10 +744,10 @@ namespace ValheimCN
                     {
                         bool alnum = (ch >= 'a' && ch <= 'z') || (ch >= 'A' && ch <= 'Z')
                             || (ch >= '0' && ch <= '9') || ch >= 0x4e00 && ch <= 0x9fff;
-                        // qualRuns counts every ASCII letter, digit or CJK character, not runs.
+                        // qualChars counts every ASCII letter, digit or CJK character.
                         // qualMaxRun is the longest unbroken stretch of them, so a space or
                         // punctuation resets it.
-                        if (alnum) { qualRuns++; if (++run > qualMaxRun) qualMaxRun = run; }
+                        if (alnum) { qualChars++; if (++run > qualMaxRun) qualMaxRun = run; }
                         else run = 0;
                     }
                 }
@@ -760,7 +760,7 @@ namespace ValheimCN
             {
                 if (!StopwordSet.Contains(literalWords[i])) _stopwordSkeleton = false;
             }
-            bool effQualified = qualRuns >= SubEffSkeletonMin && qualMaxRun >= SubAlphaRunMin;
+            bool effQualified = qualChars >= SubEffSkeletonMin && qualMaxRun >= SubAlphaRunMin;
             SubSkeletonQualified = effQualified && realSkel < SubSkeletonMin;
             // Multi-line templates are always sub-capable. Others need a skeleton of 32+ chars, or
             // 14+ counted characters with a run of 6.
