@@ -216,9 +216,9 @@ namespace ValheimCN
             string statText = string.Join(" · ", parts.ToArray());
 
             var stat = UICore.Label(row.transform, "Count", statText, 12, UICore.GrayText, TextAnchor.MiddleLeft);
-            // The stats label sits between ModeX and StatX measured from the right edge, so the
-            // status column width (StatusW + RightPad = 116) must stay under ModeX.
-            UICore.PlaceRight(UICore.Rect(stat.gameObject), ModeX, 0f, StatX, RowH);
+            // The stats label sits StatX from the right edge and is StatW wide, so the
+            // status column width (StatusW + RightPad = 116) must stay under StatX.
+            UICore.PlaceRight(UICore.Rect(stat.gameObject), StatX, 0f, StatW, RowH);
 
             // 右侧状态文字。
             string status;
@@ -231,10 +231,10 @@ namespace ValheimCN
         }
 
         // 行参数常量——改这里等于整列跟着走。
-        private const float ModeX = 124f;
+        private const float StatX = 124f;
         private const float StatusW = 104f;
         private const float RightPad = 12f;
-        private const float StatX = 300f;
+        private const float StatW = 300f;
         private const float VerW = 70f;
         private const float VerX = 432f;
 
@@ -375,9 +375,7 @@ namespace ValheimCN
             }
 
             float y = -100f;
-            // Must stay equal to RowH + Gap, or request rows drift against the other tabs'
-            // spacing.
-            const float rowStride = 39f;     // 36 高度 + 3 间距
+            const float rowStride = RowH + Gap;
             const float ReqW = 64f;
             for (int i = 0; i < pending.Count; i++)
             {
@@ -513,11 +511,11 @@ namespace ValheimCN
             float viewH = ViewportH(content);
 
             // 摘要区：三行文字居中排。
-            var i1 = UICore.Paragraph(content, "Intro1", "AI 打底，人工细修。逐条对齐官方译名，手动重写生硬机翻。",
+            var intro1 = UICore.Paragraph(content, "Intro1", "AI 打底，人工细修。逐条对齐官方译名，手动重写生硬机翻。",
                 16, UICore.TextColor, TextAnchor.UpperCenter);
-            var i2 = UICore.Paragraph(content, "Intro2", "省下的是敲键盘的力气，省不下逐句推敲的功夫。",
+            var intro2 = UICore.Paragraph(content, "Intro2", "省下的是敲键盘的力气，省不下逐句推敲的功夫。",
                 16, UICore.GrayText, TextAnchor.UpperCenter);
-            var i3 = UICore.Paragraph(content, "Intro3", "汉化永远免费，如果觉得好用，欢迎扫码请我们喝杯咖啡就好。",
+            var intro3 = UICore.Paragraph(content, "Intro3", "汉化永远免费，如果觉得好用，欢迎扫码请我们喝杯咖啡就好。",
                 16, UICore.TextColor, TextAnchor.UpperCenter);
 
             // 底部细则：贴着窗口底边排。位置先算出来，摘要和二维码要排在它上面。
@@ -548,9 +546,9 @@ namespace ValheimCN
             // (-376+334)/2 = -21.
             float blockTop = (notesTopY + blockH) / 2f;
 
-            UICore.Place(UICore.Rect(i1.gameObject), 0f, blockTop, w, 24f);
-            UICore.Place(UICore.Rect(i2.gameObject), 0f, blockTop - 24f - 6f, w, 24f);
-            UICore.Place(UICore.Rect(i3.gameObject), 0f, blockTop - 60f, w, 24f);
+            UICore.Place(UICore.Rect(intro1.gameObject), 0f, blockTop, w, 24f);
+            UICore.Place(UICore.Rect(intro2.gameObject), 0f, blockTop - 24f - 6f, w, 24f);
+            UICore.Place(UICore.Rect(intro3.gameObject), 0f, blockTop - 60f, w, 24f);
 
             float qrY = blockTop - introH - 26f;                          // 二维码顶端
             // With a content width below 456 (200*2+56), pairX turns negative and the pair spills
@@ -667,7 +665,7 @@ namespace ValheimCN
         // 用 Sprite.Create 把 Texture2D 包成 Image 组件能用的 Sprite。
         private static Sprite ToSprite(Texture2D tex)
         {
-            return Sprite.Create(tex, new Rect(0f, 0f, (float)tex.width, (float)tex.height), new Vector2(0.5f, 0.5f));
+            return Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         }
 
         // 查找 Unity 图像解码方法 = ImageConversion.LoadImage(Texture2D, byte[])

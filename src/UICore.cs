@@ -248,21 +248,21 @@ namespace ValheimCN
             // content.
             sb.direction = Scrollbar.Direction.BottomToTop;
 
-            ScrollRect sr2 = scrollGo.AddComponent<ScrollRect>();
-            sr2.viewport = vp;
-            sr2.content = content;
-            sr2.vertical = true;
-            sr2.horizontal = false;
+            ScrollRect scrollRect = scrollGo.AddComponent<ScrollRect>();
+            scrollRect.viewport = vp;
+            scrollRect.content = content;
+            scrollRect.vertical = true;
+            scrollRect.horizontal = false;
             // Clamped stops scrolling past either end, with no elastic overshoot.
-            sr2.movementType = ScrollRect.MovementType.Clamped;
+            scrollRect.movementType = ScrollRect.MovementType.Clamped;
             // A high sensitivity so one mouse-wheel notch moves by about a couple of rows instead
             // of a few pixels.
-            sr2.scrollSensitivity = 200f;
-            sr2.verticalScrollbar = sb;
+            scrollRect.scrollSensitivity = 200f;
+            scrollRect.verticalScrollbar = sb;
             // Permanent keeps the bar visible even when the content fits, so the viewport width
             // stays fixed and rows do not shift.
-            sr2.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
-            sr2.verticalScrollbarSpacing = 1f;
+            scrollRect.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
+            scrollRect.verticalScrollbarSpacing = 1f;
             return content;
         }
     }

@@ -196,7 +196,7 @@ namespace ValheimCN
             // 假死看门狗心跳
             HangWatchdog.Heartbeat();
             // 帧耗时采样
-            long   _pmBegin = PerfMeter.Now;
+            long frameStart = PerfMeter.Now;
             // The empty catch means one failing step stops the remaining steps for this frame
             // only; they run again next frame, and nothing is logged.
             try
@@ -223,7 +223,7 @@ namespace ValheimCN
             finally
             {
                 // The finally block closes the frame sample even when a step throws.
-                PerfMeter.EndFrame(_pmBegin);
+                PerfMeter.EndFrame(frameStart);
             }
         }
 
