@@ -157,12 +157,12 @@ internal static class FaceHookInstaller
                 continue;
             }
 
-            if (!face.StartsWith("api:", StringComparison.Ordinal))
+            if (!face.StartsWith(FaceIndex.ApiPrefix, StringComparison.Ordinal))
             {
                 continue; // 非 api 类别没有类型面可装
             }
 
-            string rest = face.Substring("api:".Length);
+            string rest = face.Substring(FaceIndex.ApiPrefix.Length);
             int dot = rest.LastIndexOf('.');
             // A face needs a non-empty type and method around the last dot, e.g. "api:A.B.Show"
             // gives type "A.B" and method "Show"; bad shapes are dropped for good.

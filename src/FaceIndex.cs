@@ -103,10 +103,9 @@ namespace ValheimCN
                 foreach (KeyValuePair<string, Dictionary<string, string>> kv in byFaceBuild) _byFace[kv.Key] = kv.Value;
                 _faces.Clear();
                 foreach (string f in facesBuild) _faces.Add(f);
-                int count = dicts != null ? dicts.Count : 0;
                 // The count is recorded even when dicts is null (as 0), so a later call with an
                 // empty list skips the rebuild.
-                _builtForCount = count;
+                _builtForCount = dicts != null ? dicts.Count : 0;
             }
         }
 

@@ -3,7 +3,7 @@ using System.Reflection;
 
 namespace ValheimCN
 {
-    // 类型解析：优先按短名扫已加载装配件；常会 miss 的嵌套类型做一次全量短名匹配兜底。
+    // 类型解析：优先按短名扫已加载程序集；常会 miss 的嵌套类型做一次全量短名匹配兜底。
     internal static class GameTypes
     {
         private static readonly System.Collections.Generic.Dictionary<string, Type> _cache =
@@ -103,7 +103,7 @@ namespace ValheimCN
             return null;
         }
 
-        // 游戏域 = assembly_ 前缀或名中含 valheim 的装配件
+        // 游戏域 = assembly_ 前缀或名中含 valheim 的程序集
         private static bool IsGameAssembly(string name)
         {
             if (string.IsNullOrEmpty(name)) return false;

@@ -89,8 +89,8 @@ namespace ValheimCN
                     // report stays bounded.
                     lock (Lk) { if (Observed.Count < MaxSamples) Observed.Add(sample.Length > 90 ? sample.Substring(0, 90) : sample); }
                     // 观测日志: homes 与前 3 个非插件栈帧
-                    string oh = FirstHome(homes), of = TopFrames(st);
-                    if (oh != null) ObservationLog.Append("homesObserved", of == null ? oh : oh + " ⊕ " + of, sample);
+                    string home = FirstHome(homes), frames = TopFrames(st);
+                    if (home != null) ObservationLog.Append("homesObserved", frames == null ? home : home + " ⊕ " + frames, sample);
                 }
                 return true;
             }
@@ -118,13 +118,13 @@ namespace ValheimCN
             {
                 bool leftOk = i == 0 || IsNameBoundary(frame[i - 1]);
                 if (!leftOk) continue;
-                int a = i + home.Length;
+                int end = i + home.Length;
                 // The match runs to the end of the frame, so the right side counts as a boundary.
-                if (a >= frame.Length) return true;
-                if (IsNameBoundary(frame[a])) return true;
+                if (end >= frame.Length) return true;
+                if (IsNameBoundary(frame[end])) return true;
                 // 合成型成员 → 名后接 < 或 b__ 亦为边界
                 if ((IsSynthetic(frame) || IsSynthetic(home)) 
-                    && (frame[a] == '<' || (frame[a] == 'b' && frame.Length - a >= 3 && frame[a+1] == '_' && frame[a+2] == '_')))
+                    && (frame[end] == '<' || (frame[end] == 'b' && frame.Length - end >= 3 && frame[end+1] == '_' && frame[end+2] == '_')))
                     return true;
             }
             return false;

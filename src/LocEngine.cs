@@ -626,7 +626,7 @@ namespace ValheimCN
             // Faces are deduplicated. Homes are added only when they start with "api:".
             var fa = o["faces"] as JArray; if (fa != null) for (int i = 0; i < fa.Count; i++) { string f = (string)fa[i]; if (!string.IsNullOrEmpty(f)) { if (set == null) set = new System.Collections.Generic.List<string>(); if (!set.Contains(f)) set.Add(f); } }
             var ho = o["homes"] as JArray;
-            if (ho != null) for (int i = 0; i < ho.Count; i++) { string h = (string)ho[i]; if (!string.IsNullOrEmpty(h) && h.StartsWith("api:", StringComparison.Ordinal) && (set == null || !set.Contains(h))) { if (set == null) set = new System.Collections.Generic.List<string>(); set.Add(h); } }
+            if (ho != null) for (int i = 0; i < ho.Count; i++) { string h = (string)ho[i]; if (!string.IsNullOrEmpty(h) && h.StartsWith(FaceIndex.ApiPrefix, StringComparison.Ordinal) && (set == null || !set.Contains(h))) { if (set == null) set = new System.Collections.Generic.List<string>(); set.Add(h); } }
             return set == null ? null : set.ToArray();
         }
 

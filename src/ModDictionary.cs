@@ -81,7 +81,7 @@ namespace ValheimCN
         // ---- 装载后一次性整理 ----
 
         /// <summary>
-        /// Runs once after parsing: orders the template runs (e009: inside each run of non-chain
+        /// Runs once after parsing: orders the template runs (inside each run of non-chain
         /// templates, longest literal anchor first, then longest skeleton; chain and pattern rules
         /// keep their place), builds the substring anchors and the normalised lookups.
         /// </summary>

@@ -188,7 +188,7 @@ namespace ValheimCN
             string typeName = method.DeclaringType.Name;
             if (string.IsNullOrEmpty(typeName))
                 return null;
-            return "api:" + typeName + "." + method.Name;
+            return FaceIndex.ApiPrefix + typeName + "." + method.Name;
         }
 
         private static Type FindGameType(string name)

@@ -104,7 +104,7 @@ namespace ValheimCN
                     // An empty or unchanged translation is logged as untranslated and the original
                     // option text stays as is.
                     if (string.IsNullOrEmpty(translated) || translated == text)
-                        StringCapturer.Record(text, (Component)null);
+                        StringCapturer.Record(text, null);
                     else
                         textProp.SetValue(option, translated, null);
                 }
